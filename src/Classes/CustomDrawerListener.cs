@@ -3,7 +3,6 @@ using Android.Content;
 using Android.Support.V4.Widget;
 using Android.Support.V7.App;
 using Android.Support.V7.Widget;
-using Android.Support.V7.View.Menu;
 using Android.Views;
 using Android.Views.InputMethods;
 

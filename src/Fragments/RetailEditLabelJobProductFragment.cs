@@ -79,7 +79,7 @@ namespace Quanevel.Mobile.Android.Fragments
             // parsed value.
             _labelJobQuantityEdit.SetFilters(new IInputFilter[]
             {
-                new RetailLabelJobInputFilter()
+                new DispensaryOrderInputFilter()
             });
 
             var saveButton = view.FindViewById<Button>(Resource.Id.labelJobProductSaveButton);

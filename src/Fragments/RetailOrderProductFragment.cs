@@ -79,7 +79,7 @@ namespace Quanevel.Mobile.Android.Fragments
             _orderQuantityEdit = view.FindViewById<EditText>(Resource.Id.fragment_retailorder_order_quantity_edit);
             // The filter limits what can be typed; the update handler still checks the range
             // because the edit can hold text the filter lets through.
-            _orderQuantityEdit.SetFilters(new IInputFilter[] { new RetailOrderInputFilter() });
+            _orderQuantityEdit.SetFilters(new IInputFilter[] { new DispensaryOrderInputFilter() });
 
             var updateButton = view.FindViewById<Button>(Resource.Id.fragment_retailorder_product_update_button);
             updateButton.Click += async (object sender, EventArgs e) =>
