@@ -59,8 +59,8 @@ namespace Quanevel.Mobile.Android.Fragments
                     // flight falls through to ResetSearch.
                     if (_search.Enabled && DateTime.Now > value.AddSeconds(3))
                     {
-                        // Re-enabling happens in ResetSearch. On a non-success status or an
-                        // exception this handler never calls it, so the search stays disabled.
+                        // Re-enabling happens in ResetSearch, which every outcome below reaches;
+                        // the undo dialog calls it when it closes.
                         _search.Enabled = false;
                         var response = await DoUpdate(searchQuery);
 
@@ -115,6 +115,7 @@ namespace Quanevel.Mobile.Android.Fragments
                                 var errorResponse = JsonConvert.DeserializeObject<ErrorResponse>(await response.Content.ReadAsStringAsync());
                                 Toast.MakeText(Activity, response.StatusCode + ": " + errorResponse?.ErrorMessage, ToastLength.Short).Show();
                             }
+                            ResetSearch();
                         }
                     }
                     else
@@ -137,6 +138,7 @@ namespace Quanevel.Mobile.Android.Fragments
                         // unencoded into the query string.
                         var response = quanevelHttpClient.PostAsync($"{quanevelHttpClient.ServerAddress}ClientException?ErrorMessage={ex}").Result;
                     }
+                    ResetSearch();
                 }
             };
             // SearchView gives no direct access to its inner EditText, so the platform's internal
