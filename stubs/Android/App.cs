@@ -2,6 +2,7 @@
 // permission requests and shows toasts, tones and the keyboard, which the device in stubs/Device drives.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -129,12 +130,14 @@ namespace Android.App
         }
 
         /// <summary>
-        /// Starts the app afresh at its activity marked MainLauncher, as the launcher does.
+        /// Starts the app afresh, in the device's culture, at its activity marked MainLauncher, as the
+        /// launcher does.
         /// </summary>
         public static void Launch(Assembly app)
         {
             Run(() =>
             {
+                CultureInfo.CurrentCulture = CultureInfo.InstalledUICulture;
                 Activities.Clear();
                 GrantedPermissions.Clear();
                 KeyboardShown = false;

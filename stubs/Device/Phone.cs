@@ -50,10 +50,17 @@ namespace Device
             var words = argument.Split(' ', 2);
             var text = words.Length > 1 ? words[1] : "";
             var view = (dialog?.View ?? activity.ContentView).FindViewById<View>(activity.Resources.GetIdentifier(words[0], "id", null));
+            var searchText = activity.Resources.GetIdentifier("android:id/search_src_text", null, null);
             switch (verb)
             {
+                case "type" when view is SearchView search:
+                    search.FindViewById<EditText>(searchText).Type(text);
+                    return null;
                 case "type" when view is EditText edit:
                     edit.Type(text);
+                    return null;
+                case "done" when view is SearchView search:
+                    search.SetQuery(search.Query, true);
                     return null;
                 case "done" when view is EditText edit:
                     edit.OnEditorAction(ImeAction.Done);
@@ -78,9 +85,9 @@ namespace Device
                     spinner.Showing = false;
                     return null;
                 case "submit":
-                    var search = All<SearchView>(activity.ContentView).First();
-                    search.FindViewById<EditText>(activity.Resources.GetIdentifier("android:id/search_src_text", null, null)).Type(argument);
-                    search.SetQuery(search.Query, true);
+                    var screenSearch = All<SearchView>(activity.ContentView).First();
+                    screenSearch.FindViewById<EditText>(searchText).Type(argument);
+                    screenSearch.SetQuery(screenSearch.Query, true);
                     return null;
                 case "scan":
                     return CameraSource.See(argument) ? null : "the camera is off";
