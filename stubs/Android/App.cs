@@ -8,6 +8,7 @@ using System.Linq;
 using System.Reflection;
 using Android.Content;
 using Android.Content.PM;
+using Android.Gms.Vision;
 using Android.OS;
 using Android.Support.V4.App;
 using Android.Views;
@@ -139,6 +140,7 @@ namespace Android.App
             {
                 CultureInfo.CurrentCulture = CultureInfo.InstalledUICulture;
                 Activities.Clear();
+                CameraSource.Started.Clear();
                 GrantedPermissions.Clear();
                 KeyboardShown = false;
                 Start(new Intent(null, app.GetTypes().Single(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true)));

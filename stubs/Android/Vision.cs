@@ -41,7 +41,7 @@ namespace Android.Gms.Vision
 
     public class CameraSource : Java.Lang.Object
     {
-        private static readonly List<CameraSource> Started = new List<CameraSource>();
+        internal static readonly List<CameraSource> Started = new List<CameraSource>();
         private readonly Detector _detector;
 
         private CameraSource(Detector detector)
