@@ -110,7 +110,6 @@ namespace Android.Content.Res
         private const string AndroidNamespace = "http://schemas.android.com/apk/res/android";
         private static readonly Dictionary<string, int> FrameworkIds = new Dictionary<string, int>
         {
-            { "id/text1", Android.Resource.Id.Text1 },
             { "id/search_src_text", Android.Resource.Id.SearchSrcText }
         };
         private static Assembly _app;

@@ -251,17 +251,12 @@ namespace Android.Support.V4.Widget
 
         public void CloseDrawers()
         {
-            if (_open)
-            {
-                _open = false;
-                _listeners.ForEach(l => l.OnDrawerClosed(GetChildAt(ChildCount - 1)));
-            }
+            _open = false;
         }
 
         public interface IDrawerListener
         {
             void OnDrawerOpened(View drawerView);
-            void OnDrawerClosed(View drawerView);
         }
     }
 }
@@ -282,10 +277,6 @@ namespace Android.Support.V7.App
         }
 
         public virtual void OnDrawerOpened(View drawerView)
-        {
-        }
-
-        public virtual void OnDrawerClosed(View drawerView)
         {
         }
     }
@@ -326,13 +317,11 @@ namespace Android.Support.Design.Widget
 
         public class NavigationItemSelectedEventArgs : EventArgs
         {
-            public NavigationItemSelectedEventArgs(bool handled, IMenuItem menuItem)
+            public NavigationItemSelectedEventArgs(IMenuItem menuItem)
             {
-                Handled = handled;
                 MenuItem = menuItem;
             }
 
-            public bool Handled { get; set; }
             public IMenuItem MenuItem { get; }
         }
 
@@ -363,7 +352,7 @@ namespace Android.Support.Design.Widget
                 {
                     return false;
                 }
-                _view.NavigationItemSelected?.Invoke(_view, new NavigationItemSelectedEventArgs(true, item));
+                _view.NavigationItemSelected?.Invoke(_view, new NavigationItemSelectedEventArgs(item));
                 return true;
             }
         }

@@ -49,7 +49,8 @@ namespace Device
             var drawerOpen = drawer != null && drawer.IsDrawerOpen(GravityStart);
             var words = argument.Split(' ', 2);
             var text = words.Length > 1 ? words[1] : "";
-            var view = (dialog?.View ?? activity.ContentView).FindViewById<View>(activity.Resources.GetIdentifier(words[0], "id", null));
+            var id = activity.Resources.GetIdentifier(words[0], "id", null);
+            var view = (dialog?.View ?? activity.ContentView).FindViewById<View>(id);
             var searchText = activity.Resources.GetIdentifier("android:id/search_src_text", null, null);
             switch (verb)
             {
@@ -67,7 +68,7 @@ namespace Device
                     return null;
                 case "tap" when drawerOpen:
                     var menu = All<NavigationView>(drawer).First().Menu;
-                    return menu.PerformIdentifierAction(activity.Resources.GetIdentifier(words[0], "id", null), 0) ? null : $"no {words[0]} in the drawer";
+                    return menu.PerformIdentifierAction(id, 0) ? null : $"no {words[0]} in the drawer";
                 case "tap" when view != null:
                     if (!view.Enabled || view.Visibility != ViewStates.Visible)
                     {
