@@ -66,16 +66,16 @@ namespace Android.Widget
             set => base.Text = Filter(value ?? "", "");
         }
 
-        public int SelectionEnd { get; private set; }
-
         public void SetFilters(IInputFilter[] filters)
         {
             _filters = filters;
         }
 
+        /// <summary>
+        /// The device types at the end of the text, where the app always puts the cursor.
+        /// </summary>
         public void SetSelection(int index)
         {
-            SelectionEnd = index;
         }
 
         /// <summary>
@@ -90,7 +90,6 @@ namespace Android.Widget
             {
                 base.Text += Filter(key.ToString(), base.Text);
             }
-            SelectionEnd = base.Text.Length;
         }
 
         private string Filter(string source, string dest)
