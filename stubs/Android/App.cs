@@ -66,9 +66,13 @@ namespace Android.App
             Host.Start(intent);
         }
 
+        /// <summary>
+        /// Stops the activity and takes down its window, as leaving it does.
+        /// </summary>
         public void Finish()
         {
             OnStop();
+            ContentView?.Detach();
             Host.Activities.Remove(this);
         }
 
@@ -139,12 +143,29 @@ namespace Android.App
             Run(() =>
             {
                 CultureInfo.CurrentCulture = CultureInfo.InstalledUICulture;
-                Activities.Clear();
-                CameraSource.Started.Clear();
+                Close();
                 GrantedPermissions.Clear();
-                KeyboardShown = false;
                 Start(new Intent(null, app.GetTypes().Single(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true)));
             });
+        }
+
+        /// <summary>
+        /// An exception that the app doesn't catch ends the app, as on Android.
+        /// </summary>
+        internal static void Crash(Exception e)
+        {
+            Report("crash: " + e);
+            Close();
+        }
+
+        /// <summary>
+        /// The app's process goes: its activities, its camera and its keyboard with it.
+        /// </summary>
+        private static void Close()
+        {
+            Activities.Clear();
+            CameraSource.Started.Clear();
+            KeyboardShown = false;
         }
 
         internal static void Start(Intent intent)

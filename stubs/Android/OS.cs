@@ -59,8 +59,7 @@ namespace Android.OS
                 }
                 catch (Exception e)
                 {
-                    // Android would end the app here; the stand-in reports it and carries on.
-                    Host.Report("crash: " + e);
+                    Host.Crash(e);
                 }
                 finally
                 {

@@ -90,7 +90,7 @@ namespace Android.Gms.Vision
                     }
                     catch (Exception e)
                     {
-                        Host.Report("crash: " + e);
+                        Looper.MainLooper.Post(_ => Host.Crash(e), null);
                     }
                     finally
                     {

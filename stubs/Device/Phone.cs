@@ -47,10 +47,26 @@ namespace Device
             var dialog = activity.SupportFragmentManager.Fragments.OfType<DialogFragment>().LastOrDefault();
             var drawer = All<DrawerLayout>(activity.ContentView).FirstOrDefault();
             var drawerOpen = drawer != null && drawer.IsDrawerOpen(GravityStart);
+            var list = All<Spinner>(activity.ContentView).FirstOrDefault(s => s.Showing);
+            // Only the top layer takes input: the dialog, else the open drawer, else an open
+            // spinner list, else the screen.
+            var layer = dialog?.View ?? (drawerOpen ? All<NavigationView>(drawer).First() : list ?? activity.ContentView);
+            var open = dialog != null ? "a dialog is open" : drawerOpen ? "the drawer is open" : list != null ? $"the {Name(activity, list.Id)} list is open" : null;
             var words = argument.Split(' ', 2);
             var text = words.Length > 1 ? words[1] : "";
             var id = activity.Resources.GetIdentifier(words[0], "id", null);
-            var view = (dialog?.View ?? activity.ContentView).FindViewById<View>(id);
+            var view = layer.FindViewById<View>(id);
+            var beneath = verb switch
+            {
+                "submit" or "drawer" => true,
+                "tap" when layer is NavigationView => false,
+                "type" or "done" or "tap" or "pick" => view == null && id != 0,
+                _ => false
+            };
+            if (open != null && beneath)
+            {
+                return open;
+            }
             var searchText = activity.Resources.GetIdentifier("android:id/search_src_text", null, null);
             switch (verb)
             {
@@ -66,9 +82,8 @@ namespace Device
                 case "done" when view is EditText edit:
                     edit.OnEditorAction(ImeAction.Done);
                     return null;
-                case "tap" when drawerOpen:
-                    var menu = All<NavigationView>(drawer).First().Menu;
-                    return menu.PerformIdentifierAction(id, 0) ? null : $"no {words[0]} in the drawer";
+                case "tap" when layer is NavigationView navigation:
+                    return navigation.Menu.PerformIdentifierAction(id, 0) ? null : $"no {words[0]} in the drawer";
                 case "tap" when view != null:
                     if (!view.Enabled || view.Visibility != ViewStates.Visible)
                     {
@@ -81,8 +96,12 @@ namespace Device
                     {
                         return $"{words[0]} is disabled";
                     }
+                    if (!int.TryParse(text, out var row) || row < 0 || row >= (spinner.Adapter?.Count ?? 0))
+                    {
+                        return $"{words[0]} has no row {text}".TrimEnd();
+                    }
                     spinner.PerformClick();
-                    spinner.SetSelection(int.Parse(text));
+                    spinner.SetSelection(row);
                     spinner.Showing = false;
                     return null;
                 case "submit":
@@ -96,18 +115,17 @@ namespace Device
                     drawer.OpenDrawer(GravityStart);
                     return null;
                 case "back":
-                    var spinners = All<Spinner>(activity.ContentView).Where(s => s.Showing).ToList();
                     if (dialog != null)
                     {
                         dialog.Dismiss();
                     }
-                    else if (spinners.Count > 0)
-                    {
-                        spinners.ForEach(s => s.Showing = false);
-                    }
                     else if (drawerOpen)
                     {
                         drawer.CloseDrawers();
+                    }
+                    else if (list != null)
+                    {
+                        list.Showing = false;
                     }
                     else
                     {

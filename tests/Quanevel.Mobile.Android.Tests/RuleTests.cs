@@ -167,11 +167,11 @@ public class ScreenRuleTests : AppTest
 
         Phone.Do("back");
         Open("nav_dispensary_stocktake");
-        Assert.Contains("fragment_retailorder_edit: -2P 5.12\n", Do("submit 2345678", "type fragment_retailorder_edit -2Px 5.123"));
+        Assert.Contains("fragment_retailorder_edit: -2P 5.12\n", Do("pick stockPoints 0", "submit 2345678", "type fragment_retailorder_edit -2Px 5.123"));
 
         Phone.Do("back");
         Open("nav_retail_stocktake");
-        Assert.Contains("fragment_retailorder_edit: 12.34\n", Do("submit 1001", "type fragment_retailorder_edit 12.3P45"));
+        Assert.Contains("fragment_retailorder_edit: 12.34\n", Do("pick stockPoints 0", "submit 1001", "type fragment_retailorder_edit 12.3P45"));
     }
 
     [Fact]
@@ -185,17 +185,17 @@ public class ScreenRuleTests : AppTest
 
         Phone.Do("back");
         Open("nav_dispensary_stocktake");
-        screen = Do("submit 2345678", "type fragment_retailorder_edit -5", "tap fragment_stocktake_dispensary_drug_update_button");
+        screen = Do("pick stockPoints 0", "submit 2345678", "type fragment_retailorder_edit -5", "tap fragment_stocktake_dispensary_drug_update_button");
         Assert.Contains("toast: Cannot update negative SOH quantity", screen);
 
         Phone.Do("back");
         Open("nav_retail_stocktake");
-        screen = Do("submit 1001", "type fragment_retailorder_edit 10000", "tap fragment_retailorder_product_update_button");
+        screen = Do("pick stockPoints 0", "submit 1001", "type fragment_retailorder_edit 10000", "tap fragment_retailorder_product_update_button");
         Assert.Contains("toast: SOH quantity must be less than 10000", screen);
 
         Phone.Do("back");
         Open("nav_label_job");
-        screen = Do("submit 1001", "type retailLabelJobQuantityEdit 10000", "tap labelJobProductSaveButton");
+        screen = Do("pick oddity_spinner 0", "submit 1001", "type retailLabelJobQuantityEdit 10000", "tap labelJobProductSaveButton");
         Assert.Contains("toast: Label quantity must be less than 10000", screen);
         Assert.Contains("-- dialog --", screen);
 
@@ -224,7 +224,7 @@ public class ScreenRuleTests : AppTest
         SignIn("5678");
         Open("nav_retail_stocktake");
 
-        var screen = Do("submit 1001", "type fragment_retailorder_edit 5");
+        var screen = Do("pick stockPoints 0", "submit 1001", "type fragment_retailorder_edit 5");
         Assert.Contains("fragment_retailorder_product_update_button [Close]", screen);
 
         screen = Phone.Do("tap fragment_retailorder_product_update_button");
@@ -251,7 +251,7 @@ public class ScreenRuleTests : AppTest
 
         SignIn();
         Open("nav_dispensary_stocktake");
-        var screen = Phone.Do("submit 999");
+        var screen = Do("pick stockPoints 0", "submit 999");
         Assert.Contains("toast: Nothing found for 999", screen);
         Assert.Contains("Search: [Enter pharmacode or barcode]", screen);
     }
