@@ -39,7 +39,7 @@ public static class ServerProgram
         app.MapGet("/Login", (string pin) =>
         {
             var staff = data.Staff.FirstOrDefault(s => s.Pin == pin);
-            return staff == null ? Error(401, "Invalid PIN") : Results.Json(new { staff.Id, staff.Name, staff.Permissions });
+            return staff == null ? Error(401, "Invalid PIN") : Results.Json(new { staff.Id, staff.Permissions });
         });
 
         app.MapGet("/StockPoints", (string stockPointType) => data.StockPoints.Where(s => s.Type == stockPointType).Select(s => new { s.Id, s.Name }));
@@ -49,18 +49,14 @@ public static class ServerProgram
 
         app.MapPut("/Drug", (string pharmacode, int staffId, int stockPointId, string soh) =>
         {
-            var drug = data.Drugs.FirstOrDefault(d => d.Pharmacode == pharmacode);
-            var match = Regex.Match(soh, @"^(?<sign>-?)((?<packs>[0-9]+(\.[0-9]+)?)P ?)?(?<units>[0-9]+(\.[0-9]+)?)?$");
-            if (drug == null)
-            {
-                return NotFound(pharmacode);
-            }
-            if (!match.Success || soh.Trim('-').Length == 0)
+            var drug = data.Drugs.First(d => d.Pharmacode == pharmacode);
+            // Packs and units as the app's filter lets them through, a dot with no decimals yet included.
+            var match = Regex.Match(soh, @"^((?<packs>[0-9]+\.?[0-9]*)P ?)?(?<units>[0-9]*\.?[0-9]*)$");
+            if (!match.Success || !soh.Any(char.IsDigit))
             {
                 return Error(400, $"Unable to read stock on hand '{soh}'");
             }
-            var units = Number(match.Groups["packs"].Value) * drug.PackSize + Number(match.Groups["units"].Value);
-            drug.StockOnHand[stockPointId] = match.Groups["sign"].Value == "-" ? -units : units;
+            drug.StockOnHand[stockPointId] = Number(match.Groups["packs"].Value) * drug.PackSize + Number(match.Groups["units"].Value);
             drug.LastStocktake = DateTime.Now;
             return Results.Json(data.Describe(drug, stockPointId));
         });
@@ -70,11 +66,7 @@ public static class ServerProgram
 
         app.MapPut("/Product", (int productId, int staffId, int stockPointId, string soh) =>
         {
-            var product = data.Products.FirstOrDefault(p => p.Id == productId);
-            if (product == null)
-            {
-                return NotFound(productId.ToString());
-            }
+            var product = data.Products.First(p => p.Id == productId);
             if (!double.TryParse(soh, NumberStyles.Float, CultureInfo.InvariantCulture, out var units))
             {
                 return Error(400, $"Unable to read stock on hand '{soh}'");
@@ -88,10 +80,10 @@ public static class ServerProgram
 
         app.MapGet("/DispensaryOrderItem", (string searchValue, int orderId) =>
         {
-            var order = data.DispensaryOrders.FirstOrDefault(o => o.Id == orderId);
-            if (order == null || !(data.FindDrug(searchValue) is Drug drug))
+            var order = data.DispensaryOrders.First(o => o.Id == orderId);
+            if (!(data.FindDrug(searchValue) is Drug drug))
             {
-                return NotFound(order == null ? $"order {orderId}" : searchValue);
+                return NotFound(searchValue);
             }
             var item = data.Describe(drug, order.StockPointId);
             item["OrderQuantity"] = order.Lines.GetValueOrDefault(drug.Id);
@@ -100,22 +92,19 @@ public static class ServerProgram
 
         app.MapPut("/DispensaryOrders", (int orderId, int staffId, int drugId, int quantity) =>
         {
-            var order = data.DispensaryOrders.FirstOrDefault(o => o.Id == orderId);
-            if (order == null || data.Drugs.All(d => d.Id != drugId))
-            {
-                return NotFound(order == null ? $"order {orderId}" : $"medicine {drugId}");
-            }
-            return SetLine(order.Lines, drugId, quantity) ?? Results.Json(data.DescribeDispensary(order));
+            var order = data.DispensaryOrders.First(o => o.Id == orderId);
+            SetLine(order.Lines, drugId, quantity);
+            return data.DescribeDispensary(order);
         });
 
         app.MapGet("/RetailOrders", () => data.RetailOrders.Where(o => OpenStatuses.Contains(o.Status)).Select(data.DescribeRetail));
 
         app.MapGet("/RetailOrderItem", (string searchValue, int orderId) =>
         {
-            var order = data.RetailOrders.FirstOrDefault(o => o.Id == orderId);
-            if (order == null || !(data.FindProduct(searchValue) is Product product))
+            var order = data.RetailOrders.First(o => o.Id == orderId);
+            if (!(data.FindProduct(searchValue) is Product product))
             {
-                return NotFound(order == null ? $"order {orderId}" : searchValue);
+                return NotFound(searchValue);
             }
             var item = data.Describe(product, order.StockPointId);
             item["OrderQuantity"] = order.Lines.GetValueOrDefault(product.Id);
@@ -124,22 +113,19 @@ public static class ServerProgram
 
         app.MapPut("/RetailOrders", (int orderId, int staffId, int productId, int quantity) =>
         {
-            var order = data.RetailOrders.FirstOrDefault(o => o.Id == orderId);
-            if (order == null || data.Products.All(p => p.Id != productId))
-            {
-                return NotFound(order == null ? $"order {orderId}" : $"product {productId}");
-            }
-            return SetLine(order.Lines, productId, quantity) ?? Results.Json(data.DescribeRetail(order));
+            var order = data.RetailOrders.First(o => o.Id == orderId);
+            SetLine(order.Lines, productId, quantity);
+            return data.DescribeRetail(order);
         });
 
         app.MapGet("/LabelJobs", () => data.LabelJobs.Select(Describe));
 
         app.MapGet("/LabelJobItem", (string searchValue, int jobId) =>
         {
-            var job = data.LabelJobs.FirstOrDefault(j => j.Id == jobId);
-            if (job == null || !(data.FindProduct(searchValue) is Product product))
+            var job = data.LabelJobs.First(j => j.Id == jobId);
+            if (!(data.FindProduct(searchValue) is Product product))
             {
-                return NotFound(job == null ? $"label job {jobId}" : searchValue);
+                return NotFound(searchValue);
             }
             var item = data.Describe(product, null);
             item["LabelQuantity"] = job.Lines.GetValueOrDefault(product.Id);
@@ -148,12 +134,9 @@ public static class ServerProgram
 
         app.MapPut("/LabelJobs", (int jobId, int staffId, int productId, int quantity) =>
         {
-            var job = data.LabelJobs.FirstOrDefault(j => j.Id == jobId);
-            if (job == null || data.Products.All(p => p.Id != productId))
-            {
-                return NotFound(job == null ? $"label job {jobId}" : $"product {productId}");
-            }
-            return SetLine(job.Lines, productId, quantity) ?? Results.Json(Describe(job));
+            var job = data.LabelJobs.First(j => j.Id == jobId);
+            SetLine(job.Lines, productId, quantity);
+            return Describe(job);
         });
 
         // A patient's NHI takes all their claims, a script number only its own; deferrable claims
@@ -174,17 +157,14 @@ public static class ServerProgram
             return Results.Json(Change(patient, claims, c => DeferrableStatuses.Contains(c.Status) ? "Defer" : c.Status));
         });
 
-        // Each entry is a script number, optionally with ";" and the status to go back to, else New.
+        // Each entry is a deferred script number, optionally with ";" and the status to go back to,
+        // else New.
         app.MapPut("/UndeferScripts", (string scriptNumbers) =>
         {
             var statuses = scriptNumbers.Split(',').Select(s => s.Split(';')).ToDictionary(s => s[0], s => s.Length > 1 ? s[1] : "New");
-            var patient = data.Patients.FirstOrDefault(p => p.Claims.Any(c => statuses.ContainsKey(c.ScriptNumber)));
-            if (patient == null)
-            {
-                return Error(404, $"No scripts found for {scriptNumbers}");
-            }
+            var patient = data.Patients.First(p => p.Claims.Any(c => statuses.ContainsKey(c.ScriptNumber)));
             var claims = patient.Claims.Where(c => statuses.ContainsKey(c.ScriptNumber)).ToList();
-            return Results.Json(Change(patient, claims, c => c.Status == "Defer" ? statuses[c.ScriptNumber] : c.Status));
+            return Change(patient, claims, c => statuses[c.ScriptNumber]);
         });
 
         app.MapPost("/ClientException", (string errorMessage) =>
@@ -207,12 +187,8 @@ public static class ServerProgram
         return new { PatientName = patient.Name, ClaimItems = items };
     }
 
-    private static IResult SetLine(Dictionary<int, int> lines, int id, int quantity)
+    private static void SetLine(Dictionary<int, int> lines, int id, int quantity)
     {
-        if (quantity < 0)
-        {
-            return Error(400, "Quantity cannot be negative");
-        }
         if (quantity == 0)
         {
             lines.Remove(id);
@@ -221,7 +197,6 @@ public static class ServerProgram
         {
             lines[id] = quantity;
         }
-        return null;
     }
 
     private static object Describe(LabelJob job)
@@ -231,7 +206,7 @@ public static class ServerProgram
 
     private static double Number(string text)
     {
-        return text.Length == 0 ? 0 : double.Parse(text, CultureInfo.InvariantCulture);
+        return text.Trim('.').Length == 0 ? 0 : double.Parse(text, CultureInfo.InvariantCulture);
     }
 
     private static IResult NotFound(string searchValue)
@@ -333,7 +308,6 @@ public class Data
 public class Staff
 {
     public int Id { get; set; }
-    public string Name { get; set; }
     public string Pin { get; set; }
     public string[] Permissions { get; set; }
 }
