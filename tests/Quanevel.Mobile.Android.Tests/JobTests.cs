@@ -80,7 +80,10 @@ public class JobTests : AppTest
         Assert.Contains("fragment_retailorder_edit: 0", screen);
         Assert.Contains("fragment_retailorder_value_soh_all: 2P 50", screen);
 
-        screen = Do("type fragment_retailorder_edit 2", "tap fragment_stocktake_dispensary_drug_pack_button", "type fragment_retailorder_edit 2P 5", "tap fragment_stocktake_dispensary_drug_update_button");
+        Phone.Do("type fragment_retailorder_edit 2");
+        Assert.Contains("fragment_retailorder_edit: 2P\n", Phone.Do("tap fragment_stocktake_dispensary_drug_pack_button"));
+
+        screen = Do("type fragment_retailorder_edit 2P 5", "tap fragment_stocktake_dispensary_drug_update_button");
         Assert.Contains("lastUpdateText: Last update: 2345678 Paracetamol 500mg tablets From 0 to 2P 5", screen);
         Assert.Equal(205, Data.Drugs[0].StockOnHand[2]);
     }

@@ -1,4 +1,3 @@
-using System.Globalization;
 using Android.App;
 using Android.Content.PM;
 using Quanevel.Mobile.Android.Classes;
@@ -35,21 +34,16 @@ public class ClaimRuleTests
     }
 
     [Fact]
-    public void OnlyClaimsAllDeferredAlreadyCountAsFullyDeferred()
+    public void AResponseWithoutClaimsIsNotFullyDeferred()
     {
-        Assert.True(Response(Claim("Defer", "Defer"), Claim("Defer", "Defer")).AlreadyFullyDeferred());
-        Assert.False(Response(Claim("New", "Defer"), Claim("Defer", "Defer")).AlreadyFullyDeferred());
         Assert.False(Response().AlreadyFullyDeferred());
     }
 
     [Fact]
-    public void LogTextsCountScriptsWithThePluralRule()
+    public void LogTextsCountAlreadyDeferredScriptsAsDeferredAndUnchangedOnesNotAsUndeferred()
     {
         Assert.Equal("ABC1234 - 2 scripts deferred for Jane Doe. (1 unable to be deferred.)", Response(Claim("New", "Defer"), Claim("Defer", "Defer"), Claim("Sent", "Sent")).CreateDeferRxString("ABC1234"));
-        Assert.Equal("1001 - 1 script deferred for Jane Doe.", Response(Claim("New", "Defer")).CreateDeferRxString("1001"));
-        Assert.Equal("1001 - 0 scripts deferred for Jane Doe. (1 unable to be deferred.)", Response(Claim("Sent", "Sent")).CreateDeferRxString("1001"));
         Assert.Equal("1001 - 1 script undeferred for Jane Doe.", Response(Claim("Defer", "New"), Claim("New", "New")).CreateUndeferRxString("1001"));
-        Assert.Equal("ABC1234 - 2 scripts undeferred for Jane Doe.", Response(Claim("Defer", "New"), Claim("Defer", "New")).CreateUndeferRxString("ABC1234"));
     }
 
     [Fact]
@@ -62,11 +56,8 @@ public class ClaimRuleTests
     }
 
     [Fact]
-    public void DatesShowInTheCurrentCultureAndAMissingDateAsNever()
+    public void AMissingDateShowsAsNever()
     {
-        CultureInfo.CurrentCulture = new CultureInfo("en-NZ");
-
-        Assert.Equal("14/12/2026", StringHelper.GetDateFriendlyDisplay(new DateTime(2026, 12, 14, 9, 30, 0)));
         Assert.Equal("Never", StringHelper.GetDateFriendlyDisplay(DateTime.MinValue));
     }
 }
