@@ -26,9 +26,10 @@ namespace Quanevel.Mobile.Android.Fragments
             _spinner = view.FindViewById<Spinner>(Resource.Id.spinner);
             _stockPointName = view.FindViewById<TextView>(Resource.Id.stockPointName);
             _orderValue = view.FindViewById<TextView>(Resource.Id.orderValue);
+            base.OnCreateView(view);
             GetDispensaryOrders();
 
-            return base.OnCreateView(view);
+            return view;
         }
         protected async void GetDispensaryOrders()
         {

@@ -26,10 +26,11 @@ namespace Quanevel.Mobile.Android.Fragments
             View rootView = inflater.Inflate(Resource.Layout.fragment_retail_edit_labeljob, container, false);
 
             _spinner = rootView.FindViewById<Spinner>(Resource.Id.oddity_spinner);
+            // The base overload wires up the shared search views before the label jobs load, since
+            // an empty list disables the search box.
+            OnCreateView(rootView);
             GetRetailLabelJobs();
-            // The base overload wires up the shared search views and returns the view to host; the
-            // label jobs load asynchronously after this returns.
-            return OnCreateView(rootView);
+            return rootView;
         }
 
         /// <summary>

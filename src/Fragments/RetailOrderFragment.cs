@@ -31,9 +31,10 @@ namespace Quanevel.Mobile.Android.Fragments
             _stockPointName = rootView.FindViewById<TextView>(Resource.Id.stockpoint_name);
             _orderValue = rootView.FindViewById<TextView>(Resource.Id.order_value);
 
+            base.OnCreateView(rootView);
             GetRetailOrders();
 
-            return base.OnCreateView(rootView);
+            return rootView;
         }
         
         /// <summary>
