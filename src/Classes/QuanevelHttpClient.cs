@@ -32,5 +32,22 @@ namespace Quanevel.Mobile.Android.Classes
         {
             return PutAsync(requestUri, null);
         }
+
+        /// <summary>
+        /// Reports an unexpected error to the server with its full text, encoded for the query
+        /// string. It never throws: false means the report did not arrive.
+        /// </summary>
+        public async Task<bool> PostClientExceptionAsync(Exception exception)
+        {
+            try
+            {
+                var response = await PostAsync($"{ServerAddress}ClientException?ErrorMessage={Uri.EscapeDataString(exception.ToString())}").ConfigureAwait(false);
+                return response.IsSuccessStatusCode;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
     }
 }

@@ -39,11 +39,12 @@ public class BaseSearchFragment : global::Android.Support.V4.App.Fragment, ISurf
 
     /// <summary>
     /// This is an overload, not the framework override. Subclasses call it after inflating their
-    /// own layout. The null check means a repeat call adds no second submit handler.
+    /// own layout. A search box already bound in this view keeps its one submit handler; a new
+    /// view, as when the fragment's view is created again, gets its own search box bound.
     /// </summary>
     public View OnCreateView(View view)
     {
-        if (_search == null)
+        if (_search == null || view.FindViewById<SearchView>(_search.Id) != _search)
         {
             _search = view.FindViewById<SearchView>(Resource.Id.Search);
             _search.SetQueryHint(GetSearchHint());

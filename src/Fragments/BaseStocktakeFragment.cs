@@ -65,11 +65,14 @@ public class BaseStocktakeFragment : BaseSearchFragment
         }
         catch (Exception ex)
         {
-            // Only connection failures produce a message. Any other exception is dropped without
-            // notice.
+            // Connection failures get their own message; any other exception shows its message.
             if (ex is TaskCanceledException || ex is HttpRequestException)
             {
                 Toast.MakeText(Activity, "Unable to connect to server", ToastLength.Long).Show();
+            }
+            else
+            {
+                Toast.MakeText(Activity, ex.Message, ToastLength.Long).Show();
             }
         }
     }

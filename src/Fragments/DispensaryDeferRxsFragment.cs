@@ -56,7 +56,7 @@ namespace Quanevel.Mobile.Android.Fragments
                     recentlyEnteredSearchValues.TryGetValue(searchQuery, out var value);
 
                     // Enabled is cleared during a request, so a second submit while one is in
-                    // flight falls through to ResetSearch.
+                    // flight is ignored; the request in flight resets the search when it ends.
                     if (_search.Enabled && DateTime.Now > value.AddSeconds(3))
                     {
                         // Re-enabling happens in ResetSearch, which every outcome below reaches;
@@ -118,7 +118,7 @@ namespace Quanevel.Mobile.Android.Fragments
                             ResetSearch();
                         }
                     }
-                    else
+                    else if (_search.Enabled)
                     {
                         ResetSearch();
                     }
@@ -134,9 +134,7 @@ namespace Quanevel.Mobile.Android.Fragments
                     {
                         Toast.MakeText(Activity, ex.Message, ToastLength.Short).Show();
                         var quanevelHttpClient = QuanevelHttpClient.Instance(Activity);
-                        // Blocks the UI thread until the report is sent. The exception text goes
-                        // unencoded into the query string.
-                        var response = quanevelHttpClient.PostAsync($"{quanevelHttpClient.ServerAddress}ClientException?ErrorMessage={ex}").Result;
+                        await quanevelHttpClient.PostClientExceptionAsync(ex);
                     }
                     ResetSearch();
                 }
@@ -174,7 +172,7 @@ namespace Quanevel.Mobile.Android.Fragments
         async System.Threading.Tasks.Task<System.Net.Http.HttpResponseMessage> DoUpdate(string searchValue)
         {
             var quanevelHttpClient = QuanevelHttpClient.Instance(Activity);
-            return await quanevelHttpClient.PutAsync($"{quanevelHttpClient.ServerAddress}DeferScripts?searchValue={searchValue}");
+            return await quanevelHttpClient.PutAsync($"{quanevelHttpClient.ServerAddress}DeferScripts?searchValue={Uri.EscapeDataString(searchValue)}");
         }
 
         public void UpdateLog(string logEntry)

@@ -73,11 +73,13 @@ namespace Quanevel.Mobile.Android.Fragments
             var updateButton = view.FindViewById<Button>(Resource.Id.okButton);
             updateButton.Click += async delegate
             {
-                // Text that fails to parse leaves quantity at 0 and passes these checks. DoUpdate
-                // then calls int.Parse on the same text, so a decimal like "2.5" throws there and
-                // is caught below.
-                float.TryParse(_orderQuantityEdit.Text, out float quantity);
-                if (quantity < 0)
+                // Text that fails to parse, such as an empty box, is refused here, so DoUpdate's
+                // int.Parse only gets the digits that the filter lets through.
+                if (!float.TryParse(_orderQuantityEdit.Text, out float quantity))
+                {
+                    global::Android.Widget.Toast.MakeText(Activity, "Please enter an order quantity", ToastLength.Short).Show();
+                }
+                else if (quantity < 0)
                 {
                     global::Android.Widget.Toast.MakeText(Activity, "Cannot update negative order quantity", ToastLength.Short).Show();
                 }
@@ -119,9 +121,8 @@ namespace Quanevel.Mobile.Android.Fragments
                         {
                             global::Android.Widget.Toast.MakeText(Activity, e.Message, ToastLength.Short).Show();
                             var client = QuanevelHttpClient.Instance(Activity);
-                            // Blocks on .Result while reporting the exception, and the response is
-                            // ignored.
-                            var error = client.PostAsync(client.ServerAddress + $"ClientException?ErrorMessage={e}", null).Result;
+                            // Whether the report arrived is not shown; the message already was.
+                            await client.PostClientExceptionAsync(e);
                         }
                     }
                     // Dismiss runs after every update attempt, whatever the result, and that in
@@ -140,8 +141,9 @@ namespace Quanevel.Mobile.Android.Fragments
                 }
             }
 
-            // Sets the culture on the current thread, which also affects the currency format used
-            // by the order screen on that thread.
+            // The dialog's numbers and dates are shown for en-NZ. The thread's own culture comes
+            // back after them, so the order screen keeps the device's.
+            var culture = Thread.CurrentThread.CurrentCulture;
             Thread.CurrentThread.CurrentCulture = new CultureInfo("en-NZ");
 
             _nameText.Text = _drug.Name;
@@ -155,6 +157,7 @@ namespace Quanevel.Mobile.Android.Fragments
             _lastDispensedText.Text = StringHelper.GetDateFriendlyDisplay(_drug.LastDispensed);
             _lastStocktakeText.Text = StringHelper.GetDateFriendlyDisplay(_drug.LastStocktake);
             _orderQuantityEdit.Text = _drug.OrderQuantity.ToString();
+            Thread.CurrentThread.CurrentCulture = culture;
             return view;
         }
         /// <summary>

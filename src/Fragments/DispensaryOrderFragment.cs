@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
+using System.Threading.Tasks;
 using Android.OS;
 using Android.Runtime;
 using Android.Views;
@@ -65,11 +66,15 @@ namespace Quanevel.Mobile.Android.Fragments
             }
             catch (Exception e)
             {
-                // Only connection failures and timeouts show a message; any other exception is
-                // swallowed and the spinner stays without an adapter.
+                // Connection failures and timeouts get their own message; any other exception
+                // shows its message, and the spinner stays without an adapter.
                 if (e is System.Threading.Tasks.TaskCanceledException || e is HttpRequestException)
                 {
                     global::Android.Widget.Toast.MakeText(Activity, "Unable to connect to server", ToastLength.Short).Show();
+                }
+                else
+                {
+                    global::Android.Widget.Toast.MakeText(Activity, e.Message, ToastLength.Short).Show();
                 }
             }
         }
@@ -122,8 +127,9 @@ namespace Quanevel.Mobile.Android.Fragments
                 new int[] { Resource.Id.orderTitle, Resource.Id.created, Resource.Id.itemCount, Resource.Id.orderItemFlags }
             );
             _spinner.Adapter = adapter;
-            // The handler is added again on every rebuild, so after UpdateSelectedOrder has
-            // rebuilt the adapter, one selection runs spinner_ItemSelectedEvent more than once.
+            // Removed before it is added, so a rebuild leaves one handler, and one selection runs
+            // spinner_ItemSelectedEvent once.
+            _spinner.ItemSelected -= new EventHandler<global::Android.Widget.AdapterView.ItemSelectedEventArgs>(spinner_ItemSelectedEvent);
             _spinner.ItemSelected += new EventHandler<global::Android.Widget.AdapterView.ItemSelectedEventArgs>(spinner_ItemSelectedEvent);
         }
         protected override string GetSearchHint()
@@ -156,10 +162,10 @@ namespace Quanevel.Mobile.Android.Fragments
             _lastUpdateText.Text = String.Format("Last update: {0} {1} From {2}P to {3}P in order {4}", drug.Pharmacode, drug.Name, drug.OrderQuantity, newQuantity, newOrder.Name);
             _orderValue.Text = String.Format("{0:C}", (newOrder.Cost / 100));
 
-            // A quantity going up from 0 adds a line to the order, so the item count in the
-            // spinner row changes; the adapter is rebuilt and the old selection is restored.
-            // Otherwise only the stored order is replaced.
-            if (drug.OrderQuantity == 0)
+            // A quantity going up from 0 adds a line to the order and one going to 0 removes it,
+            // so the item count in the spinner row changes; the adapter is rebuilt and the old
+            // selection is restored. Otherwise only the stored order is replaced.
+            if (newOrder.Count != _orders[_spinner.SelectedItemPosition].Count)
             {
                 _orders[_spinner.SelectedItemPosition] = newOrder;
                 var currentSelection = _spinner.SelectedItemPosition;
@@ -172,10 +178,11 @@ namespace Quanevel.Mobile.Android.Fragments
             }
         }
 
-        protected override void DoSearch(string query)
+        protected override async void DoSearch(string query)
         {
-            // Stops a search against the placeholder row, which has no order.
-            if (_orders.Count == 0)
+            // Stops a search against the placeholder row, which has no order, or before the
+            // orders have loaded, or after they failed to.
+            if (_orders == null || _orders.Count == 0)
             {
                 global::Android.Widget.Toast.MakeText(Activity, "Please select a valid order and try again", ToastLength.Short).Show();
                 return;
@@ -185,7 +192,7 @@ namespace Quanevel.Mobile.Android.Fragments
                 // Search stays disabled until ResetSearch runs, either directly here or when the
                 // dialog is dismissed.
                 _search.Enabled = false; // disable search to stop duplicate finds whilst processing
-                var receiveDrug = GetDrug(query);
+                var receiveDrug = await GetDrug(query);
                 if (receiveDrug != null)
                 {
                     OrderDrug(receiveDrug);
@@ -196,15 +203,15 @@ namespace Quanevel.Mobile.Android.Fragments
                 }
             }
         }
-        private DispensaryOrderItem GetDrug(string searchValue)
+        private async Task<DispensaryOrderItem> GetDrug(string searchValue)
         {
             var client = QuanevelHttpClient.Instance(Activity);
             try
             {
-                // Blocks the UI thread on .Result until the server answers. The search text goes
-                // into the query string exactly as typed.
-                var getDrugResult = client.GetAsync(client.ServerAddress + $"DispensaryOrderItem?searchValue={searchValue}&orderId={GetSelectedOrder().Id}").Result;
-                var responseMessage = getDrugResult.Content.ReadAsStringAsync().Result;
+                // Awaited, so the UI thread stays free while the server answers. The search text
+                // is encoded for the query string.
+                var getDrugResult = await client.GetAsync(client.ServerAddress + $"DispensaryOrderItem?searchValue={Uri.EscapeDataString(searchValue)}&orderId={GetSelectedOrder().Id}");
+                var responseMessage = await getDrugResult.Content.ReadAsStringAsync();
 
                 if (getDrugResult.IsSuccessStatusCode)
                 {
@@ -228,8 +235,7 @@ namespace Quanevel.Mobile.Android.Fragments
                 {
                     // Any other exception is reported to the server through the ClientException
                     // endpoint, and the toast text depends on whether that report succeeded.
-                    var error = client.PostAsync(client.ServerAddress + $"ClientException?ErrorMessage={ex}", null).Result;
-                    if (error.IsSuccessStatusCode)
+                    if (await client.PostClientExceptionAsync(ex))
                     {
                         global::Android.Widget.Toast.MakeText(Activity, "Error reading medicine - error details sent to Quanevel Mobile Server", ToastLength.Short).Show();
                     }

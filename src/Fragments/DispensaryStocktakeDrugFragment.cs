@@ -110,9 +110,9 @@ namespace Quanevel.Mobile.Android.Fragments
                             Toast.MakeText(Activity, ex.Message, ToastLength.Short).Show();
 
                             var httpClient = QuanevelHttpClient.Instance(Activity);
-                            // Non-network exceptions are posted to the server unencoded, blocking
-                            // the UI thread with .Result.
-                            var task = httpClient.PostAsync(httpClient.ServerAddress?.ToString() + $"ClientException?ErrorMessage={ex.ToString()}").Result;
+                            // Non-network exceptions are reported to the server; a report that
+                            // can't be sent is dropped, as the message was already shown.
+                            await httpClient.PostClientExceptionAsync(ex);
                         }
                     }
                     // Closes after every attempt; a value containing a minus keeps the dialog
@@ -160,7 +160,8 @@ namespace Quanevel.Mobile.Android.Fragments
             }
 
             // Set before all the text below, so every number and date in this dialog is formatted
-            // for en-NZ; it also stays set on the thread afterwards.
+            // for en-NZ; the thread's own culture comes back after them.
+            var culture = Thread.CurrentThread.CurrentCulture;
             Thread.CurrentThread.CurrentCulture = new CultureInfo("en-NZ");
             _nameText.Text = _drug.Name;
             _pharmacodeValueText.Text = _drug.Pharmacode;
@@ -174,6 +175,7 @@ namespace Quanevel.Mobile.Android.Fragments
             // Prefilled in the same friendly form the server update sends back, so an unchanged
             // value resubmits as shown.
             _sohEdit.Text = StringHelper.GetStockOnHandFriendlyDisplay(_drug.StockOnHand, _drug.PackSize);
+            Thread.CurrentThread.CurrentCulture = culture;
 
             return view;
         }

@@ -4,6 +4,7 @@ using Android.Views;
 using Android.Widget;
 using Newtonsoft.Json;
 using System;
+using System.Threading.Tasks;
 using Quanevel.Mobile.Android.Classes;
 
 namespace Quanevel.Mobile.Android.Fragments
@@ -24,12 +25,12 @@ namespace Quanevel.Mobile.Android.Fragments
         /// Enabled acts as a busy flag. Only the null path calls ResetSearch here; after a found
         /// drug, re-enabling is left to other code.
         /// </summary>
-        protected override void DoSearch(string query)
+        protected override async void DoSearch(string query)
         {
             if (_search.Enabled)
             {
                 _search.Enabled = false;
-                Drug drug = GetDrug(query);
+                Drug drug = await GetDrug(query);
 
                 if (drug != null)
                 {
@@ -53,20 +54,20 @@ namespace Quanevel.Mobile.Android.Fragments
         }
 
         /// <summary>
-        /// Runs synchronously through .Result, so the UI thread blocks for the whole request. It
-        /// returns null on any failure, after a toast.
+        /// Awaits the request, so the UI thread stays free and a connection failure arrives as
+        /// itself. It returns null on any failure, after a toast.
         /// </summary>
-        Drug GetDrug(string searchValue)
+        async Task<Drug> GetDrug(string searchValue)
         {
             var quanevelHttpClient = QuanevelHttpClient.Instance(Activity);
 
             try
             {
-                var response = quanevelHttpClient.GetAsync($"{quanevelHttpClient.ServerAddress}Drug?searchValue={searchValue}&stockPointId={GetSelectedStockPoint().Id}").Result;
+                var response = await quanevelHttpClient.GetAsync($"{quanevelHttpClient.ServerAddress}Drug?searchValue={Uri.EscapeDataString(searchValue)}&stockPointId={GetSelectedStockPoint().Id}");
 
                 // The body is read before the status check because both the success path and the
                 // error path parse it.
-                var data = response.Content.ReadAsStringAsync().Result;
+                var data = await response.Content.ReadAsStringAsync();
 
                 if (response.IsSuccessStatusCode)
                 {
@@ -89,10 +90,8 @@ namespace Quanevel.Mobile.Android.Fragments
                 }
                 else
                 {
-                    // If this report itself throws, the exception escapes GetDrug, because it sits
-                    // inside the catch block.
-                    var exceptionResponse = quanevelHttpClient.PostAsync($"{quanevelHttpClient.ServerAddress}ClientException?ErrorMessage={ex}").Result;
-                    if (exceptionResponse.IsSuccessStatusCode)
+                    // A report that can't be sent gives false rather than throwing.
+                    if (await quanevelHttpClient.PostClientExceptionAsync(ex))
                     {
                         Toast.MakeText(Activity, "Error reading medicine - error details sent to Quanevel Mobile Server", ToastLength.Short).Show();
                     }

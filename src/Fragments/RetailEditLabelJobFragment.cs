@@ -34,9 +34,9 @@ namespace Quanevel.Mobile.Android.Fragments
         }
 
         /// <summary>
-        /// Async void so it can be fired from OnCreateView; exceptions other than timeouts and
-        /// connection failures are swallowed here, and _labelJobs stays null until the response
-        /// arrives.
+        /// Async void so it can be fired from OnCreateView; timeouts and connection failures get
+        /// their own message and other exceptions show theirs, and _labelJobs stays null until the
+        /// response arrives.
         /// </summary>
         protected async void GetRetailLabelJobs()
         {
@@ -78,6 +78,10 @@ namespace Quanevel.Mobile.Android.Fragments
                 if (ex is TaskCanceledException || ex is HttpRequestException)
                 {
                     Toast.MakeText(Activity, "Unable to connect to server", ToastLength.Short).Show();
+                }
+                else
+                {
+                    Toast.MakeText(Activity, ex.Message, ToastLength.Short).Show();
                 }
             }
         }
@@ -165,8 +169,8 @@ namespace Quanevel.Mobile.Android.Fragments
         {
             _lastUpdateText.Text = $"Last update: {productIdentifier} {product.Description} From {product.LabelQuantity} to {newQuantity} in label job {newLabelJob.JobName}";
 
-            // remove the last label from the label job list when no longer any labels
-            if (product.LabelQuantity == 0)
+            // a product added to or removed from the label job changes its label count
+            if (newLabelJob.LabelCount != _labelJobs[_spinner.SelectedItemPosition].LabelCount)
             {
                 // The adapter is rebuilt so the row's label count refreshes, and the selection is
                 // restored because a new adapter resets it to the first row.
@@ -184,11 +188,12 @@ namespace Quanevel.Mobile.Android.Fragments
 
         /// <summary>
         /// Searching is disabled before the lookup so repeated scans can't open a second dialog;
-        /// every path that does not open the dialog calls ResetSearch.
+        /// every path that does not open the dialog calls ResetSearch. Without loaded label jobs
+        /// there is nothing to search.
         /// </summary>
-        protected override void DoSearch(string query)
+        protected override async void DoSearch(string query)
         {
-            if (_labelJobs.Count == 0)
+            if (_labelJobs == null || _labelJobs.Count == 0)
             {
                 Toast.MakeText(Activity, "Please select a valid label job and try again", ToastLength.Short).Show();
             }
@@ -197,7 +202,7 @@ namespace Quanevel.Mobile.Android.Fragments
                 if (_search.Enabled)
                 {
                     _search.Enabled = false;
-                    var labelJobProduct = GetProduct(query);
+                    var labelJobProduct = await GetProduct(query);
 
                     if (labelJobProduct != null)
                     {
@@ -247,18 +252,18 @@ namespace Quanevel.Mobile.Android.Fragments
         }
 
         /// <summary>
-        /// Blocks the calling thread on .Result for the request and body; returns null on any
-        /// failure after showing a toast.
+        /// Awaits the request and body, leaving the UI thread free; returns null on any failure
+        /// after showing a toast.
         /// </summary>
-        private LabelJobItem GetProduct(string searchValue)
+        private async Task<LabelJobItem> GetProduct(string searchValue)
         {
             var httpClient = QuanevelHttpClient.Instance(Activity);
 
             try
             {
-                // The search value is inserted into the query string without URL encoding.
-                var httpResponse2 = httpClient.GetAsync(httpClient.ServerAddress + $"LabelJobItem?searchValue={searchValue}&jobId={GetSelectedLabelJob().Id}").Result;
-                var result2 = httpResponse2.Content.ReadAsStringAsync().Result;
+                // The search value is encoded for the query string.
+                var httpResponse2 = await httpClient.GetAsync(httpClient.ServerAddress + $"LabelJobItem?searchValue={Uri.EscapeDataString(searchValue)}&jobId={GetSelectedLabelJob().Id}");
+                var result2 = await httpResponse2.Content.ReadAsStringAsync();
 
                 if (httpResponse2.IsSuccessStatusCode)
                 {
@@ -281,10 +286,9 @@ namespace Quanevel.Mobile.Android.Fragments
                 }
                 else
                 {
-                    // Unexpected exceptions are reported to the server with their full text in the
-                    // query string before the user is told.
-                    var response = httpClient.PostAsync(httpClient.ServerAddress + $"ClientException?ErrorMessage={ex}", null).Result;
-                    if (response.IsSuccessStatusCode)
+                    // Unexpected exceptions are reported to the server with their full text, encoded
+                    // in the query string, before the user is told.
+                    if (await httpClient.PostClientExceptionAsync(ex))
                     {
                         Toast.MakeText(Activity, "Error reading medicine - error details sent to Quanevel Mobile Server", ToastLength.Short).Show();
                     }

@@ -85,10 +85,13 @@ namespace Quanevel.Mobile.Android.Fragments
             var saveButton = view.FindViewById<Button>(Resource.Id.labelJobProductSaveButton);
             saveButton.Click += async (sender, e) =>
             {
-                // A failed parse leaves quantity at 0, so empty or bad text passes both checks and
-                // reaches DoUpdate, where int.Parse throws.
-                float.TryParse(_labelJobQuantityEdit.Text, out var quantity);
-                if (quantity < 0)
+                // Text that fails to parse, such as an empty box, is refused before the range
+                // checks, so DoUpdate's int.Parse only gets the digits that the filter lets through.
+                if (!float.TryParse(_labelJobQuantityEdit.Text, out var quantity))
+                {
+                    Toast.MakeText(Activity, "Please enter a label quantity", ToastLength.Short).Show();
+                }
+                else if (quantity < 0)
                 {
                     Toast.MakeText(Activity, "Cannot update negative label quantity", ToastLength.Short).Show();
                 }
@@ -136,7 +139,7 @@ namespace Quanevel.Mobile.Android.Fragments
                         {
                             Toast.MakeText(Activity, ex.Message, ToastLength.Short).Show();
                             var quanevelHttpClient = QuanevelHttpClient.Instance(Activity);
-                            var response = quanevelHttpClient.PostAsync($"{quanevelHttpClient.ServerAddress}ClientException?ErrorMessage={ex}").Result;
+                            await quanevelHttpClient.PostClientExceptionAsync(ex);
                         }
                     }
 
@@ -175,11 +178,13 @@ namespace Quanevel.Mobile.Android.Fragments
             _stockOnOrderValueText.Text = $"{_product.StockOnOrderAllRetailStockPoints}";
             _sohAllValueText.Text = _product.StockOnHandAllStockPoints.ToString("0.##");
             // This runs after the price is formatted, so the price uses the device culture while
-            // the dates below use en-NZ. The change stays on the thread after this view is built.
+            // the dates below use en-NZ. The device culture comes back after the dates.
+            var culture = Thread.CurrentThread.CurrentCulture;
             Thread.CurrentThread.CurrentCulture = new CultureInfo("en-NZ");
             _lastReceivedValueText.Text = StringHelper.GetDateFriendlyDisplay(_product.LastReceived);
             _lastSoldValueText.Text = StringHelper.GetDateFriendlyDisplay(_product.LastSold);
             _lastStocktakeValueText.Text = StringHelper.GetDateFriendlyDisplay(_product.LastStocktake);
+            Thread.CurrentThread.CurrentCulture = culture;
 
             // A shelf job with no quantity set yet is prefilled with the product's shelf label
             // count, or 1 when that count is 0.
@@ -207,8 +212,8 @@ namespace Quanevel.Mobile.Android.Fragments
             var mainActivity = (MainActivity)Activity;
             var quanevelHttpClient = QuanevelHttpClient.Instance(mainActivity);
 
-            // int.Parse throws on non-integer text such as "2.5", even though the save check
-            // parses the text as a float.
+            // The filter lets only digits through and the save check refuses an empty box, so
+            // int.Parse gets a whole number.
             return await quanevelHttpClient.PutAsync($"{quanevelHttpClient.ServerAddress}LabelJobs?jobId={_labelJob.Id}" +
                 $"&staffId={mainActivity.Staff.Id}&productId={_product.Id}" +
                 $"&quantity={int.Parse(_labelJobQuantityEdit.Text)}").ConfigureAwait(false);

@@ -39,7 +39,7 @@ namespace Quanevel.Mobile.Android.Fragments
         
         /// <summary>
         /// Async void and fired from OnCreateView, so _orders is null until the response arrives;
-        /// only timeout and connection errors produce a message.
+        /// timeout and connection errors get their own message, others show theirs.
         /// </summary>
         protected async void GetRetailOrders()
         {
@@ -78,12 +78,15 @@ namespace Quanevel.Mobile.Android.Fragments
                 {
                     Toast.MakeText(Activity, "Unable to connect to server", ToastLength.Short).Show();
                 }
+                else
+                {
+                    Toast.MakeText(Activity, ex.Message, ToastLength.Short).Show();
+                }
             }
         }
 
         /// <summary>
-        /// Each call adds another ItemSelected handler, so after a rebuild the handler runs once
-        /// per earlier call.
+        /// The ItemSelected handler is removed before it is added, so a rebuild leaves one.
         /// </summary>
         protected void CreateSpinnerAdapter()
         {
@@ -137,6 +140,7 @@ namespace Quanevel.Mobile.Android.Fragments
 
             _spinner.Adapter = adapter;
 
+            _spinner.ItemSelected -= spinner_ItemSelectedEvent;
             _spinner.ItemSelected += spinner_ItemSelectedEvent;
         }
 
@@ -173,8 +177,8 @@ namespace Quanevel.Mobile.Android.Fragments
 
             _orderValue.Text = string.Format("{0:C}", newOrder.Cost / 100);
 
-            // remove the last line from the order when no order qty
-            if (product.OrderQuantity == 0)
+            // a line added from no order qty, or removed at no order qty, changes the item count
+            if (newOrder.Count != _orders[_spinner.SelectedItemPosition].Count)
             {
                 _orders[_spinner.SelectedItemPosition] = newOrder;
 
@@ -192,11 +196,11 @@ namespace Quanevel.Mobile.Android.Fragments
 
         /// <summary>
         /// Searching is disabled during the lookup to block a second scan; it is re-enabled through
-        /// ResetSearch unless the dialog opens.
+        /// ResetSearch unless the dialog opens. Without loaded orders there is nothing to search.
         /// </summary>
-        protected override void DoSearch(string query)
+        protected override async void DoSearch(string query)
         {
-            if (_orders.Count == 0)
+            if (_orders == null || _orders.Count == 0)
             {
                 Toast.MakeText(Activity, "Please select a valid order and try again", ToastLength.Short).Show();
             }
@@ -205,7 +209,7 @@ namespace Quanevel.Mobile.Android.Fragments
                 if (_search.Enabled)
                 {
                     _search.Enabled = false;
-                    var product = GetProduct(query);
+                    var product = await GetProduct(query);
 
                     if (product != null)
                     {
@@ -218,18 +222,18 @@ namespace Quanevel.Mobile.Android.Fragments
         }
 
         /// <summary>
-        /// Blocking HTTP lookup on the calling thread; returns null after showing a toast on any
-        /// failure.
+        /// Awaited HTTP lookup that leaves the UI thread free; returns null after showing a toast on
+        /// any failure.
         /// </summary>
-        private RetailOrderItem GetProduct(string searchValue)
+        private async Task<RetailOrderItem> GetProduct(string searchValue)
         {
             var httpClient = QuanevelHttpClient.Instance(Activity);
 
             try
             {
-                // The search value goes into the query string unencoded.
-                var httpResponse2 = httpClient.GetAsync(httpClient.ServerAddress + $"RetailOrderItem?searchValue={searchValue}&orderId={GetSelectedOrder().Id}").Result;
-                var result2 = httpResponse2.Content.ReadAsStringAsync().Result;
+                // The search value is encoded for the query string.
+                var httpResponse2 = await httpClient.GetAsync(httpClient.ServerAddress + $"RetailOrderItem?searchValue={Uri.EscapeDataString(searchValue)}&orderId={GetSelectedOrder().Id}");
+                var result2 = await httpResponse2.Content.ReadAsStringAsync();
 
                 if (httpResponse2.IsSuccessStatusCode)
                 {
@@ -252,8 +256,7 @@ namespace Quanevel.Mobile.Android.Fragments
                 {
                     // Unexpected exceptions are posted to the server with their full text before
                     // the user is told.
-                    var response = httpClient.PostAsync(httpClient.ServerAddress + $"ClientException?ErrorMessage={ex}", null).Result;
-                    if (response.IsSuccessStatusCode)
+                    if (await httpClient.PostClientExceptionAsync(ex))
                     {
                         Toast.MakeText(Activity, "Error reading medicine - error details sent to Quanevel Mobile Server", ToastLength.Short).Show();
                     }

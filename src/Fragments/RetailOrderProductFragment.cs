@@ -84,10 +84,13 @@ namespace Quanevel.Mobile.Android.Fragments
             var updateButton = view.FindViewById<Button>(Resource.Id.fragment_retailorder_product_update_button);
             updateButton.Click += async (object sender, EventArgs e) =>
             {
-                // Text that does not parse gives quantity 0, so an empty box passes both checks
-                // below.
-                float.TryParse(_orderQuantityEdit.Text, out float quantity);
-                if (quantity < 0F)
+                // Text that does not parse, such as an empty box, is refused before the range
+                // checks.
+                if (!float.TryParse(_orderQuantityEdit.Text, out float quantity))
+                {
+                    Toast.MakeText(Activity, "Please enter an order quantity", ToastLength.Short).Show();
+                }
+                else if (quantity < 0F)
                 {
                     Toast.MakeText(Activity, "Cannot update negative order quantity", ToastLength.Short).Show();
                 }
@@ -127,13 +130,11 @@ namespace Quanevel.Mobile.Android.Fragments
                             Toast.MakeText(Activity, ex.Message, ToastLength.Short).Show();
 
                             var httpClient = QuanevelHttpClient.Instance(Activity);
-                            // The exception text goes into the query string unencoded, and .Result
-                            // blocks the UI thread until the post finishes.
-                            var task = httpClient.PostAsync(httpClient.ServerAddress?.ToString() + $"ClientException?ErrorMessage={ex}").Result;
+                            await httpClient.PostClientExceptionAsync(ex);
                         }
                     }
-                    // The dialog closes after any attempt, successful or not; only a range failure
-                    // keeps it open.
+                    // The dialog closes after any attempt, successful or not; only a refused
+                    // quantity keeps it open.
                     Dismiss();
                 }
             };
@@ -164,11 +165,13 @@ namespace Quanevel.Mobile.Android.Fragments
             _stockOnOrderValueText.Text = $"{_product.StockOnOrder} ({_product.StockOnOrderAllRetailStockPoints})";
             _sohAllValueText.Text = _product.StockOnHandAllStockPoints.ToString("0.##");
             // Set after the price is formatted, so the price uses the device culture and the dates
-            // use en-NZ; this also changes the culture for the rest of the thread.
+            // use en-NZ; the device culture comes back after them.
+            var culture = Thread.CurrentThread.CurrentCulture;
             Thread.CurrentThread.CurrentCulture = new CultureInfo("en-NZ");
             _lastReceivedValueText.Text = StringHelper.GetDateFriendlyDisplay(_product.LastReceived);
             _lastSoldValueText.Text = StringHelper.GetDateFriendlyDisplay(_product.LastSold);
             _lastStocktakeValueText.Text = StringHelper.GetDateFriendlyDisplay(_product.LastStocktake);
+            Thread.CurrentThread.CurrentCulture = culture;
 
             _orderQuantityEdit.Text = _product.OrderQuantity.ToString();
 
@@ -180,8 +183,8 @@ namespace Quanevel.Mobile.Android.Fragments
             var mainActivity = (MainActivity)Activity;
             var httpClient = QuanevelHttpClient.Instance(mainActivity);
 
-            // int.Parse throws on a decimal or empty quantity; that exception lands in the click
-            // handler's general catch.
+            // The filter lets only digits through and the click handler refuses an empty box, so
+            // int.Parse gets a whole number.
             var uriString = $"RetailOrders?orderId={_retailOrder.Id}&staffId={mainActivity.Staff.Id}&productId={_product.Id}&quantity={int.Parse(_orderQuantityEdit.Text)}";
             var uri = httpClient.ServerAddress?.ToString() + uriString;
             var response = await httpClient.PutAsync(uri).ConfigureAwait(false);

@@ -30,13 +30,13 @@ namespace Quanevel.Mobile.Android.Fragments
         /// Search is disabled while the lookup runs so a repeated scan can't start a second one;
         /// failures re-enable it through ResetSearch.
         /// </summary>
-        protected override void DoSearch(string query)
+        protected override async void DoSearch(string query)
         {
             if (_search.Enabled)
             {
                 _search.Enabled = false;
 
-                var product = GetProduct(query);
+                var product = await GetProduct(query);
 
                 if (product != null)
                 {
@@ -58,19 +58,19 @@ namespace Quanevel.Mobile.Android.Fragments
         }
 
         /// <summary>
-        /// Synchronous lookup that blocks on .Result; returns null after showing a toast whenever
-        /// no product comes back.
+        /// Awaited lookup that leaves the UI thread free; returns null after showing a toast
+        /// whenever no product comes back.
         /// </summary>
-        private Product GetProduct(string searchValue)
+        private async Task<Product> GetProduct(string searchValue)
         {
             var httpClient = QuanevelHttpClient.Instance(Activity);
 
             try
             {
                 // The stock point comes from the base class selection, and the search value is
-                // inserted unencoded.
-                var httpResponse2 = httpClient.GetAsync(httpClient.ServerAddress + $"Product?searchValue={searchValue}&stockPointId={GetSelectedStockPoint().Id}").Result;
-                var result2 = httpResponse2.Content.ReadAsStringAsync().Result;
+                // encoded for the query string.
+                var httpResponse2 = await httpClient.GetAsync(httpClient.ServerAddress + $"Product?searchValue={Uri.EscapeDataString(searchValue)}&stockPointId={GetSelectedStockPoint().Id}");
+                var result2 = await httpResponse2.Content.ReadAsStringAsync();
 
                 if (httpResponse2.IsSuccessStatusCode)
                 {
@@ -93,8 +93,7 @@ namespace Quanevel.Mobile.Android.Fragments
                 {
                     // Unexpected exceptions are sent to the server with their full text before the
                     // toast.
-                    var response = httpClient.PostAsync(httpClient.ServerAddress + $"ClientException?ErrorMessage={ex}", null).Result;
-                    if (response.IsSuccessStatusCode)
+                    if (await httpClient.PostClientExceptionAsync(ex))
                     {
                         Toast.MakeText(Activity, "Error reading product - error details sent to Quanevel Mobile Server", ToastLength.Short).Show();
                     }

@@ -97,10 +97,13 @@ namespace Quanevel.Mobile.Android.Fragments
             {
                 updateButton.Click += async (object sender, EventArgs e) =>
                 {
-                    // Unparsable text leaves quantity at 0, so an empty box is sent as a valid
-                    // value.
-                    float.TryParse(_sohEdit.Text, out float quantity);
-                    if (quantity < 0F)
+                    // Unparsable text, such as an empty box, is refused, so the text sent is the
+                    // value checked.
+                    if (!float.TryParse(_sohEdit.Text, out float quantity))
+                    {
+                        Toast.MakeText(Activity, "Please enter a SOH quantity", ToastLength.Short).Show();
+                    }
+                    else if (quantity < 0F)
                     {
                         Toast.MakeText(Activity, "Cannot update negative SOH quantity", ToastLength.Short).Show();
                     }
@@ -135,12 +138,10 @@ namespace Quanevel.Mobile.Android.Fragments
                                 Toast.MakeText(Activity, ex.Message, ToastLength.Short).Show();
 
                                 var httpClient = QuanevelHttpClient.Instance(Activity);
-                                // Exception text goes to the server unencoded, with .Result
-                                // blocking the UI thread.
-                                var task = httpClient.PostAsync(httpClient.ServerAddress?.ToString() + "ClientException?ErrorMessage=" + ex.ToString()).Result;
+                                await httpClient.PostClientExceptionAsync(ex);
                             }
                         }
-                        // Closes after any send attempt; only a range failure keeps it open.
+                        // Closes after any send attempt; only a refused quantity keeps it open.
                         Dismiss();
                     }
                 };
@@ -171,8 +172,9 @@ namespace Quanevel.Mobile.Android.Fragments
             _sellPriceValueText.Text = (_product.SalePrice / 100F).ToString("C", CultureInfo.CurrentCulture);
             _stockOnOrderValueText.Text = $"{_product.StockOnOrder} ({_product.StockOnOrderAllRetailStockPoints})";
             _sohAllValueText.Text = _product.StockOnHandAllStockPoints.ToString("0.##");
-            // From here on dates, and the stock on hand prefill, are formatted for en-NZ, and the
-            // thread keeps this culture.
+            // From here on dates, and the stock on hand prefill, are formatted for en-NZ; the
+            // thread's own culture comes back after them.
+            var culture = Thread.CurrentThread.CurrentCulture;
             Thread.CurrentThread.CurrentCulture = new CultureInfo("en-NZ");
             _lastReceivedValueText.Text = StringHelper.GetDateFriendlyDisplay(_product.LastReceived);
             _lastSoldValueText.Text = StringHelper.GetDateFriendlyDisplay(_product.LastSold);
@@ -180,6 +182,7 @@ namespace Quanevel.Mobile.Android.Fragments
             _stockPointText.Text = _stockPoint.Name;
             // "0.##" drops trailing zeros: 5 shows as 5 and 2.5 as 2.5.
             _sohEdit.Text = _product.StockOnHand.ToString("0.##");
+            Thread.CurrentThread.CurrentCulture = culture;
 
             return view;
         }
@@ -189,7 +192,8 @@ namespace Quanevel.Mobile.Android.Fragments
             var mainActivity = (MainActivity)Activity;
             var httpClient = QuanevelHttpClient.Instance(mainActivity);
 
-            // soh is the raw edit text, not the parsed float, and is not URL encoded.
+            // soh is the edit text that the click handler parsed; the filter keeps it to a sign,
+            // digits and a point, so it needs no URL encoding.
             var uriString = $"Product?productId={_product.Id}&staffId={mainActivity.Staff.Id}&stockPointId={_stockPoint.Id}&soh={_sohEdit.Text}";
             var uri = httpClient.ServerAddress?.ToString() + uriString;
             var response = await httpClient.PutAsync(uri).ConfigureAwait(false);

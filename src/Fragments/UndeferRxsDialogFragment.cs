@@ -102,7 +102,7 @@ public class UndeferRxsDialogFragment : DialogFragment
                 {
                     Toast.MakeText(Activity, ex.Message, ToastLength.Long).Show();
                     var exClient = QuanevelHttpClient.Instance(Activity);
-                    var result = exClient.PostAsync(exClient.ServerAddress + $"ClientException?ErrorMessage={ex}", null).Result;
+                    await exClient.PostClientExceptionAsync(ex);
                 }
             }
             // Dismisses on every outcome, failures included. OnDismiss then resets the search.

@@ -16,7 +16,7 @@ namespace Quanevel.Mobile.Android.Tests;
 /// </summary>
 public abstract class AppTest : IDisposable
 {
-    private readonly WebApplication _server;
+    private WebApplication _server;
 
     protected AppTest(bool startServer = true)
     {
@@ -66,9 +66,18 @@ public abstract class AppTest : IDisposable
         return screen;
     }
 
-    public void Dispose()
+    /// <summary>
+    /// The server goes away, as when the phone loses its connection to it.
+    /// </summary>
+    protected void StopServer()
     {
         _server?.StopAsync().Wait();
         _server?.DisposeAsync().AsTask().Wait();
+        _server = null;
+    }
+
+    public void Dispose()
+    {
+        StopServer();
     }
 }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using Xunit;
 
 namespace Quanevel.Mobile.Android.Tests;
@@ -65,7 +66,7 @@ public class JobTests : AppTest
         screen = Do("pick spinner 1", "submit 2345678", "type orderQuantityEdit 4", "tap okButton");
 
         Assert.Contains("lastUpdateText: Last update: 2345678 Paracetamol 500mg tablets From 0P to 4P in order PO-1001", screen);
-        Assert.Contains("orderValue: $24.40", screen);
+        Assert.Contains("orderValue: " + string.Format(CultureInfo.InstalledUICulture, "{0:C}", 24.40m), screen);
         Assert.Matches(@"spinner: Pharma Wholesale / PO-1001 \| .+ \| 2\n", screen);
         Assert.Equal(4, Data.DispensaryOrders[0].Lines[1]);
     }
@@ -147,12 +148,14 @@ public class JobTests : AppTest
     [Fact]
     public void AnUnexpectedErrorIsReportedToTheServer()
     {
+        Data.Patients[0].Claims[0].ScriptNumber = null;
         SignIn();
-        Open("nav_dispensary_order");
 
-        var screen = Do("pick spinner 1", "submit 2345678", "type orderQuantityEdit ", "tap okButton");
+        var screen = Phone.Do("submit ABC1234");
 
-        Assert.Contains("toast: The input string '' was not in a correct format.", screen);
-        Assert.Contains("FormatException", Assert.Single(Data.ClientExceptions));
+        Assert.Contains("toast: Value cannot be null. (Parameter 'key')", screen);
+        Assert.Contains("deferrxsSearchView: [Enter NHI or script code]", screen);
+        var report = Assert.Single(Data.ClientExceptions);
+        Assert.StartsWith("System.ArgumentNullException: Value cannot be null. (Parameter 'key')" + Environment.NewLine + "   at ", report);
     }
 }

@@ -197,6 +197,26 @@ public class ScreenRuleTests : AppTest
     }
 
     [Fact]
+    public void AnEmptyQuantityIsRefusedAndTheDialogStays()
+    {
+        SignIn();
+        Open("nav_retail_order");
+        var screen = Do("pick retail_spinner 1", "submit 1001", "type fragment_retailorder_order_quantity_edit ", "tap fragment_retailorder_product_update_button");
+        Assert.Contains("toast: Please enter an order quantity", screen);
+        Assert.Contains("-- dialog --", screen);
+
+        Phone.Do("back");
+        Open("nav_label_job");
+        screen = Do("pick oddity_spinner 0", "submit 1001", "type retailLabelJobQuantityEdit ", "tap labelJobProductSaveButton");
+        Assert.Contains("toast: Please enter a label quantity", screen);
+        Assert.Contains("-- dialog --", screen);
+
+        Assert.Empty(Data.ClientExceptions);
+        Assert.Equal(6, Data.RetailOrders[0].Lines[1]);
+        Assert.Equal(4, Data.LabelJobs[1].Lines[1]);
+    }
+
+    [Fact]
     public void AShelfJobRefusesProductsWithoutAShelfLabelType()
     {
         SignIn();
@@ -233,6 +253,38 @@ public class ScreenRuleTests : AppTest
         Assert.Contains("retail_spinner: There are no New or Credit New orders to edit, please create one. | EMPTY (disabled)", screen);
 
         Assert.Contains("toast: Please select a valid order and try again", Phone.Do("submit 1001"));
+    }
+
+    [Fact]
+    public void AScreenWhoseListFailedToLoadRefusesSearches()
+    {
+        SignIn();
+        StopServer();
+
+        Assert.Contains("toast: Unable to connect to server", Open("nav_dispensary_order"));
+        Assert.Contains("toast: Please select a valid order and try again", Phone.Do("submit 2345678"));
+
+        Open("nav_retail_order");
+        Assert.Contains("toast: Please select a valid order and try again", Phone.Do("submit 1001"));
+
+        Open("nav_label_job");
+        Assert.Contains("toast: Please select a valid label job and try again", Phone.Do("submit 1001"));
+    }
+
+    [Theory]
+    [InlineData("nav_dispensary_order", "spinner 1")]
+    [InlineData("nav_dispensary_stocktake", "stockPoints 0")]
+    public void ASearchWhileTheServerIsDownSaysSoAndTheSearchStaysOpen(string menuItem, string pick)
+    {
+        SignIn();
+        Open(menuItem);
+        Phone.Do("pick " + pick);
+        StopServer();
+
+        var screen = Phone.Do("submit 2345678");
+
+        Assert.Contains("toast: Unable to connect to server", screen);
+        Assert.Contains("Search: [Enter pharmacode or barcode]", screen);
     }
 
     [Fact]
