@@ -141,8 +141,8 @@ namespace Quanevel.Mobile.Android.Fragments
             };
             // SearchView gives no direct access to its inner EditText, so the platform's internal
             // id is looked up by name.
-            int searchEditorText = _search.Context.Resources.GetIdentifier("android:id/search_src_text", null, null);
-            var searchEditText = _search.FindViewById<EditText>(searchEditorText);
+            int searchEditTextId = _search.Context.Resources.GetIdentifier("android:id/search_src_text", null, null);
+            var searchEditText = _search.FindViewById<EditText>(searchEditTextId);
             var uzDoseCodeButton = view.FindViewById<Button>(Resource.Id.deferrxsUzDoseButton);
             // Toggles the script suffix on the typed code: removes it when present, otherwise
             // appends it, but never to an empty field. The cursor is moved to the end each time.

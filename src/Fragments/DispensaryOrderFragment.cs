@@ -90,19 +90,19 @@ namespace Quanevel.Mobile.Android.Fragments
                 for (int i = 0; i < _orders.Count; i++)
                 {
                     var order = _orders[i];
-                    var orderItemName = "";
+                    var orderTags = "";
                     // Only the exact status "New Credit" is tagged; any other status leaves the
                     // tag empty.
                     if (order.Status == "New Credit")
                     {
-                        orderItemName += "CREDIT ";
+                        orderTags += "CREDIT ";
                     }
                     items.Add(new global::Android.Runtime.JavaDictionary<String, Object>
                     {
                         { "Order Title", order.Supplier + System.Environment.NewLine + order.Name },
                         { "Created:", order.CreationDate },
                         { "Items:", order.Count },
-                        { "Tags", orderItemName }
+                        { "Tags", orderTags }
                     });
                 }
             }
@@ -192,10 +192,10 @@ namespace Quanevel.Mobile.Android.Fragments
                 // Search stays disabled until ResetSearch runs, either directly here or when the
                 // dialog is dismissed.
                 _search.Enabled = false; // disable search to stop duplicate finds whilst processing
-                var receiveDrug = await GetDrug(query);
-                if (receiveDrug != null)
+                var drug = await GetDrug(query);
+                if (drug != null)
                 {
-                    OrderDrug(receiveDrug);
+                    OrderDrug(drug);
                 }
                 else
                 {
@@ -210,18 +210,18 @@ namespace Quanevel.Mobile.Android.Fragments
             {
                 // Awaited, so the UI thread stays free while the server answers. The search text
                 // is encoded for the query string.
-                var getDrugResult = await client.GetAsync(client.ServerAddress + $"DispensaryOrderItem?searchValue={Uri.EscapeDataString(searchValue)}&orderId={GetSelectedOrder().Id}");
-                var responseMessage = await getDrugResult.Content.ReadAsStringAsync();
+                var response = await client.GetAsync(client.ServerAddress + $"DispensaryOrderItem?searchValue={Uri.EscapeDataString(searchValue)}&orderId={GetSelectedOrder().Id}");
+                var result = await response.Content.ReadAsStringAsync();
 
-                if (getDrugResult.IsSuccessStatusCode)
+                if (response.IsSuccessStatusCode)
                 {
-                    return JsonConvert.DeserializeObject<DispensaryOrderItem>(responseMessage);
+                    return JsonConvert.DeserializeObject<DispensaryOrderItem>(result);
                 }
                 else
                 {
                     // Error bodies are read as ErrorResponse; a body that cannot be parsed falls
                     // back to "Search failed".
-                    var error = JsonConvert.DeserializeObject<ErrorResponse>(responseMessage);
+                    var error = JsonConvert.DeserializeObject<ErrorResponse>(result);
                     global::Android.Widget.Toast.MakeText(Activity, error?.ErrorMessage ?? "Search failed", ToastLength.Short).Show();
                 }
             }

@@ -64,11 +64,11 @@ namespace Quanevel.Mobile.Android.Fragments
 
             var basePreAddress = GetString(Resource.String.base_pre_address);
             var basePort = GetString(Resource.String.base_port);
-            var codeAddress = _serverEdit.Text;
+            var serverName = _serverEdit.Text;
 
             // The address is base prefix + server name + ":" + port + "/". The trailing slash lets
             // endpoint names be added to it directly.
-            Uri.TryCreate(basePreAddress + codeAddress + ":" + basePort + "/", UriKind.Absolute, out Uri address);
+            Uri.TryCreate(basePreAddress + serverName + ":" + basePort + "/", UriKind.Absolute, out Uri address);
             if (address != null)
             {
                 QuanevelHttpClient.Instance(Activity).ServerAddress = address;

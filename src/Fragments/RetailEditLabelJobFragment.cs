@@ -207,15 +207,15 @@ namespace Quanevel.Mobile.Android.Fragments
                     if (labelJobProduct != null)
                     {
                         var selectedLabelJob = GetSelectedLabelJob();
-                        var canAddProduct = CanAddProductToLabelJob(labelJobProduct, selectedLabelJob);
+                        var refusalMessage = CanAddProductToLabelJob(labelJobProduct, selectedLabelJob);
 
-                        if (String.IsNullOrEmpty(canAddProduct))
+                        if (String.IsNullOrEmpty(refusalMessage))
                         {
                             EditProductLabel(labelJobProduct, query);
                         }
                         else
                         {
-                            Toast.MakeText(Activity, canAddProduct, ToastLength.Short).Show();
+                            Toast.MakeText(Activity, refusalMessage, ToastLength.Short).Show();
                             ResetSearch();
                         }
                     }
@@ -262,19 +262,19 @@ namespace Quanevel.Mobile.Android.Fragments
             try
             {
                 // The search value is encoded for the query string.
-                var httpResponse2 = await httpClient.GetAsync(httpClient.ServerAddress + $"LabelJobItem?searchValue={Uri.EscapeDataString(searchValue)}&jobId={GetSelectedLabelJob().Id}");
-                var result2 = await httpResponse2.Content.ReadAsStringAsync();
+                var response = await httpClient.GetAsync(httpClient.ServerAddress + $"LabelJobItem?searchValue={Uri.EscapeDataString(searchValue)}&jobId={GetSelectedLabelJob().Id}");
+                var result = await response.Content.ReadAsStringAsync();
 
-                if (httpResponse2.IsSuccessStatusCode)
+                if (response.IsSuccessStatusCode)
                 {
-                    var labelJobProduct = JsonConvert.DeserializeObject<LabelJobItem>(result2);
+                    var labelJobProduct = JsonConvert.DeserializeObject<LabelJobItem>(result);
                     return labelJobProduct;
                 }
                 else
                 {
                     // Error bodies are expected as ErrorResponse JSON; a null result falls back to
                     // the generic message.
-                    var errorResponse = JsonConvert.DeserializeObject<ErrorResponse>(result2);
+                    var errorResponse = JsonConvert.DeserializeObject<ErrorResponse>(result);
                     Toast.MakeText(Activity, errorResponse?.ErrorMessage ?? "Search failed", ToastLength.Short).Show();
                 }
             }

@@ -232,17 +232,17 @@ namespace Quanevel.Mobile.Android.Fragments
             try
             {
                 // The search value is encoded for the query string.
-                var httpResponse2 = await httpClient.GetAsync(httpClient.ServerAddress + $"RetailOrderItem?searchValue={Uri.EscapeDataString(searchValue)}&orderId={GetSelectedOrder().Id}");
-                var result2 = await httpResponse2.Content.ReadAsStringAsync();
+                var response = await httpClient.GetAsync(httpClient.ServerAddress + $"RetailOrderItem?searchValue={Uri.EscapeDataString(searchValue)}&orderId={GetSelectedOrder().Id}");
+                var result = await response.Content.ReadAsStringAsync();
 
-                if (httpResponse2.IsSuccessStatusCode)
+                if (response.IsSuccessStatusCode)
                 {
-                    var product = JsonConvert.DeserializeObject<RetailOrderItem>(result2);
+                    var product = JsonConvert.DeserializeObject<RetailOrderItem>(result);
                     return product;
                 }
                 else
                 {
-                    var errorResponse = JsonConvert.DeserializeObject<ErrorResponse>(result2);
+                    var errorResponse = JsonConvert.DeserializeObject<ErrorResponse>(result);
                     Toast.MakeText(Activity, errorResponse?.ErrorMessage ?? "Search failed", ToastLength.Short).Show();
                 }
             }

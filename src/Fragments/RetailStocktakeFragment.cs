@@ -69,17 +69,17 @@ namespace Quanevel.Mobile.Android.Fragments
             {
                 // The stock point comes from the base class selection, and the search value is
                 // encoded for the query string.
-                var httpResponse2 = await httpClient.GetAsync(httpClient.ServerAddress + $"Product?searchValue={Uri.EscapeDataString(searchValue)}&stockPointId={GetSelectedStockPoint().Id}");
-                var result2 = await httpResponse2.Content.ReadAsStringAsync();
+                var response = await httpClient.GetAsync(httpClient.ServerAddress + $"Product?searchValue={Uri.EscapeDataString(searchValue)}&stockPointId={GetSelectedStockPoint().Id}");
+                var result = await response.Content.ReadAsStringAsync();
 
-                if (httpResponse2.IsSuccessStatusCode)
+                if (response.IsSuccessStatusCode)
                 {
-                    var product = JsonConvert.DeserializeObject<Product>(result2);
+                    var product = JsonConvert.DeserializeObject<Product>(result);
                     return product;
                 }
                 else
                 {
-                    var errorResponse = JsonConvert.DeserializeObject<ErrorResponse>(result2);
+                    var errorResponse = JsonConvert.DeserializeObject<ErrorResponse>(result);
                     Toast.MakeText(Activity, errorResponse?.ErrorMessage ?? "Search failed", ToastLength.Short).Show();
                 }
             }
