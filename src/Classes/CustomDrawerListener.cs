@@ -13,7 +13,7 @@ namespace Quanevel.Mobile.Android.Classes
     /// </summary>
     internal class CustomDrawerListener : ActionBarDrawerToggle
     {
-        private global::Android.App.Activity _activity;
+        private Activity _activity;
 
         public CustomDrawerListener(Activity activity, DrawerLayout drawerLayout, Toolbar toolbar, int openDrawerContentDescRes, int closeDrawerContentDescRes) : base(activity, drawerLayout, toolbar, openDrawerContentDescRes, closeDrawerContentDescRes)
         {

@@ -81,7 +81,7 @@ public class BaseSearchFragment : global::Android.Support.V4.App.Fragment, ISurf
     private void BindCamera()
     {
         // Only Code 128, Data Matrix and EAN-13 are decoded. Other symbologies must be added here.
-        _barcodeDetector = new BarcodeDetector.Builder(Activity).SetBarcodeFormats(global::Android.Gms.Vision.Barcodes.BarcodeFormat.Code128 | global::Android.Gms.Vision.Barcodes.BarcodeFormat.DataMatrix | global::Android.Gms.Vision.Barcodes.BarcodeFormat.Ean13).Build();
+        _barcodeDetector = new BarcodeDetector.Builder(Activity).SetBarcodeFormats(BarcodeFormat.Code128 | BarcodeFormat.DataMatrix | BarcodeFormat.Ean13).Build();
         DisplayMetrics displayMetrics = new DisplayMetrics();
         Activity.WindowManager.DefaultDisplay.GetMetrics(displayMetrics);
         int width = displayMetrics.WidthPixels;

@@ -8,6 +8,8 @@ namespace Quanevel.Mobile.Android.Fragments
     using Newtonsoft.Json;
     using System;
     using System.Collections.Generic;
+    using System.Net.Http;
+    using System.Threading.Tasks;
     using Quanevel.Mobile.Android.Classes;
     using static global::Android.Views.View;
 
@@ -126,7 +128,7 @@ namespace Quanevel.Mobile.Android.Fragments
                 }
                 catch (Exception ex)
                 {
-                    if (ex is System.Threading.Tasks.TaskCanceledException || ex is System.Net.Http.HttpRequestException)
+                    if (ex is TaskCanceledException || ex is HttpRequestException)
                     {
                         Toast.MakeText(Activity, "Unable to connect to server", ToastLength.Short).Show();
                     }
@@ -169,7 +171,7 @@ namespace Quanevel.Mobile.Android.Fragments
             return GetString(Resource.String.enter_nhi);
         }
 
-        async System.Threading.Tasks.Task<System.Net.Http.HttpResponseMessage> DoUpdate(string searchValue)
+        async Task<HttpResponseMessage> DoUpdate(string searchValue)
         {
             var quanevelHttpClient = QuanevelHttpClient.Instance(Activity);
             return await quanevelHttpClient.PutAsync($"{quanevelHttpClient.ServerAddress}DeferScripts?searchValue={Uri.EscapeDataString(searchValue)}");

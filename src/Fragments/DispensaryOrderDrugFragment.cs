@@ -77,15 +77,15 @@ namespace Quanevel.Mobile.Android.Fragments
                 // int.Parse only gets the digits that the filter lets through.
                 if (!float.TryParse(_orderQuantityEdit.Text, out float quantity))
                 {
-                    global::Android.Widget.Toast.MakeText(Activity, "Please enter an order quantity", ToastLength.Short).Show();
+                    Toast.MakeText(Activity, "Please enter an order quantity", ToastLength.Short).Show();
                 }
                 else if (quantity < 0)
                 {
-                    global::Android.Widget.Toast.MakeText(Activity, "Cannot update negative order quantity", ToastLength.Short).Show();
+                    Toast.MakeText(Activity, "Cannot update negative order quantity", ToastLength.Short).Show();
                 }
                 else if (quantity >= 100000)
                 {
-                    global::Android.Widget.Toast.MakeText(Activity, "Order quantity must be less than 100000", ToastLength.Short).Show();
+                    Toast.MakeText(Activity, "Order quantity must be less than 100000", ToastLength.Short).Show();
                 }
                 else
                 {
@@ -99,7 +99,7 @@ namespace Quanevel.Mobile.Android.Fragments
                         {
                             var order = JsonConvert.DeserializeObject<DispensaryOrder>(await response.Content.ReadAsStringAsync().ConfigureAwait(true));
 
-                            global::Android.Widget.Toast.MakeText(Activity, "Updated successfully", ToastLength.Short).Show();
+                            Toast.MakeText(Activity, "Updated successfully", ToastLength.Short).Show();
                             ((DispensaryOrderFragment)TargetFragment).UpdateSelectedOrder(_drug, _orderQuantityEdit.Text, order);
                         }
                         else
@@ -107,19 +107,19 @@ namespace Quanevel.Mobile.Android.Fragments
                             if (response != null)
                             {
                                 var error = JsonConvert.DeserializeObject<ErrorResponse>(await response.Content.ReadAsStringAsync());
-                                global::Android.Widget.Toast.MakeText(Activity, response.StatusCode.ToString() + ": " + error?.ErrorMessage, ToastLength.Short).Show();
+                                Toast.MakeText(Activity, response.StatusCode.ToString() + ": " + error?.ErrorMessage, ToastLength.Short).Show();
                             }
                         }
                     }
                     catch (Exception e)
                     {
-                        if (e is System.Threading.Tasks.TaskCanceledException || e is HttpRequestException)
+                        if (e is TaskCanceledException || e is HttpRequestException)
                         {
-                            global::Android.Widget.Toast.MakeText(Activity, "Unable to connect to server", ToastLength.Short).Show();
+                            Toast.MakeText(Activity, "Unable to connect to server", ToastLength.Short).Show();
                         }
                         else
                         {
-                            global::Android.Widget.Toast.MakeText(Activity, e.Message, ToastLength.Short).Show();
+                            Toast.MakeText(Activity, e.Message, ToastLength.Short).Show();
                             var client = QuanevelHttpClient.Instance(Activity);
                             // Whether the report arrived is not shown; the message already was.
                             await client.PostClientExceptionAsync(e);
@@ -177,12 +177,12 @@ namespace Quanevel.Mobile.Android.Fragments
         {
             try
             {
-                byte[] dBytes = System.Convert.FromBase64String(photo);
+                byte[] dBytes = Convert.FromBase64String(photo);
                 return BitmapFactory.DecodeByteArray(dBytes, 0, dBytes.Length);
             }
             catch (Exception e)
             {
-                System.Console.WriteLine(e.Message);
+                Console.WriteLine(e.Message);
                 return null;
             }
         }

@@ -61,20 +61,20 @@ namespace Quanevel.Mobile.Android.Fragments
                 }
                 else
                 {
-                    global::Android.Widget.Toast.MakeText(Activity, "Failed to retrieve dispensary orders", ToastLength.Short).Show();
+                    Toast.MakeText(Activity, "Failed to retrieve dispensary orders", ToastLength.Short).Show();
                 }
             }
             catch (Exception e)
             {
                 // Connection failures and timeouts get their own message; any other exception
                 // shows its message, and the spinner stays without an adapter.
-                if (e is System.Threading.Tasks.TaskCanceledException || e is HttpRequestException)
+                if (e is TaskCanceledException || e is HttpRequestException)
                 {
-                    global::Android.Widget.Toast.MakeText(Activity, "Unable to connect to server", ToastLength.Short).Show();
+                    Toast.MakeText(Activity, "Unable to connect to server", ToastLength.Short).Show();
                 }
                 else
                 {
-                    global::Android.Widget.Toast.MakeText(Activity, e.Message, ToastLength.Short).Show();
+                    Toast.MakeText(Activity, e.Message, ToastLength.Short).Show();
                 }
             }
         }
@@ -84,7 +84,7 @@ namespace Quanevel.Mobile.Android.Fragments
         /// </summary>
         protected void CreateSpinnerAdapter()
         {
-            var items = new global::Android.Runtime.JavaList<IDictionary<String, Object>>();
+            var items = new JavaList<IDictionary<String, Object>>();
             if (_orders.Count > 0)
             {
                 for (int i = 0; i < _orders.Count; i++)
@@ -97,9 +97,9 @@ namespace Quanevel.Mobile.Android.Fragments
                     {
                         orderTags += "CREDIT ";
                     }
-                    items.Add(new global::Android.Runtime.JavaDictionary<String, Object>
+                    items.Add(new JavaDictionary<String, Object>
                     {
-                        { "Order Title", order.Supplier + System.Environment.NewLine + order.Name },
+                        { "Order Title", order.Supplier + Environment.NewLine + order.Name },
                         { "Created:", order.CreationDate },
                         { "Items:", order.Count },
                         { "Tags", orderTags }
@@ -110,7 +110,7 @@ namespace Quanevel.Mobile.Android.Fragments
             {
                 //No orders exist, put a message in the spinner and disable search text box
                 _search.Enabled = false;
-                items.Add(new global::Android.Runtime.JavaDictionary<String, Object>
+                items.Add(new JavaDictionary<String, Object>
                     {
                         { "Order Title", "There are no New or Credit New orders to edit, please create one." },
                         { "Created:", "" },
@@ -129,8 +129,8 @@ namespace Quanevel.Mobile.Android.Fragments
             _spinner.Adapter = adapter;
             // Removed before it is added, so a rebuild leaves one handler, and one selection runs
             // spinner_ItemSelectedEvent once.
-            _spinner.ItemSelected -= new EventHandler<global::Android.Widget.AdapterView.ItemSelectedEventArgs>(spinner_ItemSelectedEvent);
-            _spinner.ItemSelected += new EventHandler<global::Android.Widget.AdapterView.ItemSelectedEventArgs>(spinner_ItemSelectedEvent);
+            _spinner.ItemSelected -= spinner_ItemSelectedEvent;
+            _spinner.ItemSelected += spinner_ItemSelectedEvent;
         }
         protected override string GetSearchHint()
         {
@@ -143,7 +143,7 @@ namespace Quanevel.Mobile.Android.Fragments
         /// <summary>
         /// The bounds check skips the placeholder row shown when there are no orders.
         /// </summary>
-        protected void spinner_ItemSelectedEvent(object sender, global::Android.Widget.AdapterView.ItemSelectedEventArgs e)
+        protected void spinner_ItemSelectedEvent(object sender, AdapterView.ItemSelectedEventArgs e)
         {
             if (_orders.Count > e.Position)
             {
@@ -184,7 +184,7 @@ namespace Quanevel.Mobile.Android.Fragments
             // orders have loaded, or after they failed to.
             if (_orders == null || _orders.Count == 0)
             {
-                global::Android.Widget.Toast.MakeText(Activity, "Please select a valid order and try again", ToastLength.Short).Show();
+                Toast.MakeText(Activity, "Please select a valid order and try again", ToastLength.Short).Show();
                 return;
             }
             if (_search.Enabled)
@@ -222,14 +222,14 @@ namespace Quanevel.Mobile.Android.Fragments
                     // Error bodies are read as ErrorResponse; a body that cannot be parsed falls
                     // back to "Search failed".
                     var error = JsonConvert.DeserializeObject<ErrorResponse>(result);
-                    global::Android.Widget.Toast.MakeText(Activity, error?.ErrorMessage ?? "Search failed", ToastLength.Short).Show();
+                    Toast.MakeText(Activity, error?.ErrorMessage ?? "Search failed", ToastLength.Short).Show();
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
-                if (ex is System.Threading.Tasks.TaskCanceledException || ex is HttpRequestException)
+                if (ex is TaskCanceledException || ex is HttpRequestException)
                 {
-                    global::Android.Widget.Toast.MakeText(Activity, "Unable to connect to server", ToastLength.Short).Show();
+                    Toast.MakeText(Activity, "Unable to connect to server", ToastLength.Short).Show();
                 }
                 else
                 {
@@ -237,11 +237,11 @@ namespace Quanevel.Mobile.Android.Fragments
                     // endpoint, and the toast text depends on whether that report succeeded.
                     if (await client.PostClientExceptionAsync(ex))
                     {
-                        global::Android.Widget.Toast.MakeText(Activity, "Error reading medicine - error details sent to Quanevel Mobile Server", ToastLength.Short).Show();
+                        Toast.MakeText(Activity, "Error reading medicine - error details sent to Quanevel Mobile Server", ToastLength.Short).Show();
                     }
                     else
                     {
-                        global::Android.Widget.Toast.MakeText(Activity, "Error reading medicine - " + ex.Message, ToastLength.Short).Show();
+                        Toast.MakeText(Activity, "Error reading medicine - " + ex.Message, ToastLength.Short).Show();
                     }
                 }
             }

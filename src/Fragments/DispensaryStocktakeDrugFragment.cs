@@ -6,6 +6,7 @@ using Android.Support.V4.Graphics.Drawable;
 using Android.Text;
 using Android.Views;
 using Android.Widget;
+using Newtonsoft.Json;
 using System;
 using System.Globalization;
 using System.Net.Http;
@@ -43,8 +44,8 @@ namespace Quanevel.Mobile.Android.Fragments
         public static DispensaryStocktakeDrugFragment NewInstance(Drug drug, StockPoint stockPoint)
         {
             var bundle = new Bundle();
-            bundle.PutString("drug", Newtonsoft.Json.JsonConvert.SerializeObject(drug));
-            bundle.PutString("stockPoint", Newtonsoft.Json.JsonConvert.SerializeObject(stockPoint));
+            bundle.PutString("drug", JsonConvert.SerializeObject(drug));
+            bundle.PutString("stockPoint", JsonConvert.SerializeObject(stockPoint));
 
             return new DispensaryStocktakeDrugFragment
             {
@@ -55,8 +56,8 @@ namespace Quanevel.Mobile.Android.Fragments
         public override void OnCreate(Bundle savedInstanceState)
         {
             base.OnCreate(savedInstanceState);
-            _drug = Newtonsoft.Json.JsonConvert.DeserializeObject<Drug>(Arguments.GetString("drug"));
-            _stockPoint = Newtonsoft.Json.JsonConvert.DeserializeObject<StockPoint>(Arguments.GetString("stockPoint"));
+            _drug = JsonConvert.DeserializeObject<Drug>(Arguments.GetString("drug"));
+            _stockPoint = JsonConvert.DeserializeObject<StockPoint>(Arguments.GetString("stockPoint"));
         }
 
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
@@ -95,7 +96,7 @@ namespace Quanevel.Mobile.Android.Fragments
                         }
                         else if (response != null)
                         {
-                            var error = Newtonsoft.Json.JsonConvert.DeserializeObject<ErrorResponse>(await response.Content.ReadAsStringAsync());
+                            var error = JsonConvert.DeserializeObject<ErrorResponse>(await response.Content.ReadAsStringAsync());
                             Toast.MakeText(Activity, response.StatusCode.ToString() + ": " + error?.ErrorMessage, ToastLength.Short).Show();
                         }
                     }
@@ -198,7 +199,7 @@ namespace Quanevel.Mobile.Android.Fragments
             }
             catch (Exception ex)
             {
-                System.Console.WriteLine(ex.Message);
+                Console.WriteLine(ex.Message);
             }
 
             return null;

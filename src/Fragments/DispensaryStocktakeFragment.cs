@@ -4,6 +4,7 @@ using Android.Views;
 using Android.Widget;
 using Newtonsoft.Json;
 using System;
+using System.Net.Http;
 using System.Threading.Tasks;
 using Quanevel.Mobile.Android.Classes;
 
@@ -84,7 +85,7 @@ namespace Quanevel.Mobile.Android.Fragments
             }
             catch (Exception ex)
             {
-                if (ex is System.Threading.Tasks.TaskCanceledException || ex is System.Net.Http.HttpRequestException)
+                if (ex is TaskCanceledException || ex is HttpRequestException)
                 {
                     Toast.MakeText(Activity, "Unable to connect to server", ToastLength.Short).Show();
                 }

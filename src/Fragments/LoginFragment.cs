@@ -36,7 +36,7 @@ namespace Quanevel.Mobile.Android.Fragments
             // left unhandled so the default IME behaviour still runs.
             _pinEdit.EditorAction += (sender, e) =>
             {
-                if (e.ActionId == global::Android.Views.InputMethods.ImeAction.Done)
+                if (e.ActionId == ImeAction.Done)
                 {
                     DismissKeyboard();
                     DoLogin();
@@ -89,12 +89,12 @@ namespace Quanevel.Mobile.Android.Fragments
         {
             if (string.IsNullOrWhiteSpace(_serverEdit.Text))
             {
-                global::Android.Widget.Toast.MakeText(Context, "Please enter the Quanevel Mobile server name", ToastLength.Short).Show();
+                Toast.MakeText(Context, "Please enter the Quanevel Mobile server name", ToastLength.Short).Show();
                 return;
             }
             if (string.IsNullOrWhiteSpace(_pinEdit.Text))
             {
-                global::Android.Widget.Toast.MakeText(Context, "Please enter your PIN", ToastLength.Short).Show();
+                Toast.MakeText(Context, "Please enter your PIN", ToastLength.Short).Show();
                 return;
             }
             // Must run before LoginActivity.DoLogin so the login request goes to the address just

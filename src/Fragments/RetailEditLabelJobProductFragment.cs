@@ -11,6 +11,7 @@ namespace Quanevel.Mobile.Android.Fragments
     using System.Globalization;
     using System.Net.Http;
     using System.Threading;
+    using System.Threading.Tasks;
     using Quanevel.Mobile.Android.Activities;
     using Quanevel.Mobile.Android.Classes;
 
@@ -131,7 +132,7 @@ namespace Quanevel.Mobile.Android.Fragments
                     }
                     catch (Exception ex)
                     {
-                        if (ex is System.Threading.Tasks.TaskCanceledException || ex is System.Net.Http.HttpRequestException)
+                        if (ex is TaskCanceledException || ex is HttpRequestException)
                         {
                             Toast.MakeText(Activity, "Unable to connect to server", ToastLength.Short).Show();
                         }
@@ -207,7 +208,7 @@ namespace Quanevel.Mobile.Android.Fragments
             return view;
         }
         
-        async System.Threading.Tasks.Task<HttpResponseMessage> DoUpdate()
+        async Task<HttpResponseMessage> DoUpdate()
         {
             var mainActivity = (MainActivity)Activity;
             var quanevelHttpClient = QuanevelHttpClient.Instance(mainActivity);

@@ -110,7 +110,7 @@ namespace Quanevel.Mobile.Android.Fragments
                     items.Add(
                         new JavaDictionary<string, object>()
                         {
-                            { "Order Title", order.Supplier + System.Environment.NewLine + order.Name },
+                            { "Order Title", order.Supplier + Environment.NewLine + order.Name },
                             { "Created:", order.CreationDate},
                             { "Items:", order.Count},
                             { "Tags", orderTags}

@@ -4,6 +4,7 @@ using Android.Support.V4.App;
 using Android.Text;
 using Android.Views;
 using Android.Widget;
+using Newtonsoft.Json;
 using System;
 using System.Globalization;
 using System.Net.Http;
@@ -42,8 +43,8 @@ namespace Quanevel.Mobile.Android.Fragments
         public static RetailOrderProductFragment NewInstance(RetailOrderItem product, RetailOrder retailOrder, string searchValue)
         {
             var bundle = new Bundle();
-            bundle.PutString("product", Newtonsoft.Json.JsonConvert.SerializeObject(product));
-            bundle.PutString("retailOrder", Newtonsoft.Json.JsonConvert.SerializeObject(retailOrder));
+            bundle.PutString("product", JsonConvert.SerializeObject(product));
+            bundle.PutString("retailOrder", JsonConvert.SerializeObject(retailOrder));
             bundle.PutString("searchValue", searchValue);
 
             return new RetailOrderProductFragment
@@ -57,8 +58,8 @@ namespace Quanevel.Mobile.Android.Fragments
             base.OnCreate(savedInstanceState);
             // Arguments must hold the keys written by NewInstance; creating the fragment any other
             // way leaves Arguments null here.
-            _product = Newtonsoft.Json.JsonConvert.DeserializeObject<RetailOrderItem>(Arguments.GetString("product"));
-            _retailOrder = Newtonsoft.Json.JsonConvert.DeserializeObject<RetailOrder>(Arguments.GetString("retailOrder"));
+            _product = JsonConvert.DeserializeObject<RetailOrderItem>(Arguments.GetString("product"));
+            _retailOrder = JsonConvert.DeserializeObject<RetailOrder>(Arguments.GetString("retailOrder"));
             _searchValue = Arguments.GetString("searchValue");
         }
 
@@ -107,13 +108,13 @@ namespace Quanevel.Mobile.Android.Fragments
                         {
                             // ConfigureAwait(true) keeps the continuation on the UI thread, which
                             // the Toast and the target fragment update below need.
-                            var newOrder = Newtonsoft.Json.JsonConvert.DeserializeObject<RetailOrder>(await response.Content.ReadAsStringAsync().ConfigureAwait(true));
+                            var newOrder = JsonConvert.DeserializeObject<RetailOrder>(await response.Content.ReadAsStringAsync().ConfigureAwait(true));
                             Toast.MakeText(Activity, "Updated successfully", ToastLength.Short).Show();
                             (TargetFragment as RetailOrderFragment).UpdateSelectedOrder(_product.PluCode > 0 ? _product.PluCode.ToString() : _searchValue, _product, _orderQuantityEdit.Text, newOrder);
                         }
                         else if (response != null)
                         {
-                            var error = Newtonsoft.Json.JsonConvert.DeserializeObject<ErrorResponse>(await response.Content.ReadAsStringAsync());
+                            var error = JsonConvert.DeserializeObject<ErrorResponse>(await response.Content.ReadAsStringAsync());
                             Toast.MakeText(Activity, response.StatusCode.ToString() + ": " + error?.ErrorMessage, ToastLength.Short).Show();
                         }
                     }

@@ -4,6 +4,7 @@ using Android.Support.V4.App;
 using Android.Text;
 using Android.Views;
 using Android.Widget;
+using Newtonsoft.Json;
 using System;
 using System.Globalization;
 using System.Net.Http;
@@ -43,8 +44,8 @@ namespace Quanevel.Mobile.Android.Fragments
         public static RetailStocktakeProductFragment NewInstance(Product product, StockPoint stockPoint, string searchValue)
         {
             var bundle = new Bundle();
-            bundle.PutString("product", Newtonsoft.Json.JsonConvert.SerializeObject(product));
-            bundle.PutString("stockPoint", Newtonsoft.Json.JsonConvert.SerializeObject(stockPoint));
+            bundle.PutString("product", JsonConvert.SerializeObject(product));
+            bundle.PutString("stockPoint", JsonConvert.SerializeObject(stockPoint));
             bundle.PutString("searchValue", searchValue);
 
             return new RetailStocktakeProductFragment
@@ -56,8 +57,8 @@ namespace Quanevel.Mobile.Android.Fragments
         public override void OnCreate(Bundle savedInstanceState)
         {
             base.OnCreate(savedInstanceState);
-            _product = Newtonsoft.Json.JsonConvert.DeserializeObject<Product>(Arguments.GetString("product"));
-            _stockPoint = Newtonsoft.Json.JsonConvert.DeserializeObject<StockPoint>(Arguments.GetString("stockPoint"));
+            _product = JsonConvert.DeserializeObject<Product>(Arguments.GetString("product"));
+            _stockPoint = JsonConvert.DeserializeObject<StockPoint>(Arguments.GetString("stockPoint"));
             _searchValue = Arguments.GetString("searchValue");
         }
 
@@ -123,7 +124,7 @@ namespace Quanevel.Mobile.Android.Fragments
                             }
                             else if (response != null)
                             {
-                                var error = Newtonsoft.Json.JsonConvert.DeserializeObject<ErrorResponse>(await response.Content.ReadAsStringAsync());
+                                var error = JsonConvert.DeserializeObject<ErrorResponse>(await response.Content.ReadAsStringAsync());
                                 Toast.MakeText(Activity, response.StatusCode.ToString() + ": " + error?.ErrorMessage, ToastLength.Short).Show();
                             }
                         }
