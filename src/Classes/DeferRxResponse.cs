@@ -77,7 +77,7 @@ namespace Quanevel.Mobile.Android.Classes
 
             if (notDeferredCount > 0)
             {
-                defaultString = defaultString += $" ({notDeferredCount} unable to be deferred.)";
+                defaultString += $" ({notDeferredCount} unable to be deferred.)";
             }
 
             return defaultString;

@@ -107,7 +107,7 @@ namespace Quanevel.Mobile.Android.Fragments
                             if (response != null)
                             {
                                 var error = JsonConvert.DeserializeObject<ErrorResponse>(await response.Content.ReadAsStringAsync());
-                                Toast.MakeText(Activity, response.StatusCode.ToString() + ": " + error?.ErrorMessage, ToastLength.Short).Show();
+                                Toast.MakeText(Activity, response.StatusCode + ": " + error?.ErrorMessage, ToastLength.Short).Show();
                             }
                         }
                     }
@@ -135,9 +135,9 @@ namespace Quanevel.Mobile.Android.Fragments
                 var bmp = GetBitmap(_drug.Photo);
                 if (bmp != null)
                 {
-                    var _roundBitmap = RoundedBitmapDrawableFactory.Create(Resources, bmp);
-                    _roundBitmap.CornerRadius = 10.0f;
-                    _drugImage.SetImageDrawable(_roundBitmap);
+                    var roundBitmap = RoundedBitmapDrawableFactory.Create(Resources, bmp);
+                    roundBitmap.CornerRadius = 10.0f;
+                    _drugImage.SetImageDrawable(roundBitmap);
                 }
             }
 
@@ -151,7 +151,7 @@ namespace Quanevel.Mobile.Android.Fragments
             _packsizeValueText.Text = _drug.PackSize.ToString();
             // Stock on order at this point, with the total over all dispensary stock points in
             // brackets, each followed by the pack marker.
-            _stockOnOrderValueText.Text = String.Format($"{_drug.StockOnOrder}{StringHelper.PackIdentifier} ({_drug.StockOnOrderAllDispensaryStockPoints}{StringHelper.PackIdentifier})");
+            _stockOnOrderValueText.Text = $"{_drug.StockOnOrder}{StringHelper.PackIdentifier} ({_drug.StockOnOrderAllDispensaryStockPoints}{StringHelper.PackIdentifier})";
             _sohAllText.Text = StringHelper.GetStockOnHandFriendlyDisplay(_drug.StockOnHandAllStockPoints, _drug.PackSize);
             _lastReceivedText.Text = StringHelper.GetDateFriendlyDisplay(_drug.LastReceived);
             _lastDispensedText.Text = StringHelper.GetDateFriendlyDisplay(_drug.LastDispensed);
@@ -192,13 +192,12 @@ namespace Quanevel.Mobile.Android.Fragments
             // id for the update.
             var mainActivity = (MainActivity)Activity;
             var client = QuanevelHttpClient.Instance(mainActivity);
-            var response = await client.PutAsync(
+            return await client.PutAsync(
                 client.ServerAddress
-                + String.Format($"DispensaryOrders?orderId={_dispOrder.Id}" +
+                + $"DispensaryOrders?orderId={_dispOrder.Id}" +
                 $"&staffId={mainActivity.Staff.Id}" +
-                $"&drugId={_drug.DrugId}&quantity={int.Parse(_orderQuantityEdit.Text)}"), null
+                $"&drugId={_drug.DrugId}&quantity={int.Parse(_orderQuantityEdit.Text)}", null
             ).ConfigureAwait(false);
-            return response;
         }
     }
 }

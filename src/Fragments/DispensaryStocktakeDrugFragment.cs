@@ -97,7 +97,7 @@ namespace Quanevel.Mobile.Android.Fragments
                         else if (response != null)
                         {
                             var error = JsonConvert.DeserializeObject<ErrorResponse>(await response.Content.ReadAsStringAsync());
-                            Toast.MakeText(Activity, response.StatusCode.ToString() + ": " + error?.ErrorMessage, ToastLength.Short).Show();
+                            Toast.MakeText(Activity, response.StatusCode + ": " + error?.ErrorMessage, ToastLength.Short).Show();
                         }
                     }
                     catch (Exception ex)
@@ -213,9 +213,7 @@ namespace Quanevel.Mobile.Android.Fragments
             // The edit text, pack marker included, is sent as is for soh without URL encoding.
             var uriString = $"Drug?pharmacode={_drug.Pharmacode}&staffId={mainActivity.Staff.Id}&stockPointId={_stockPoint.Id}&soh={_sohEdit.Text}";
             var uri = httpClient.ServerAddress?.ToString() + uriString;
-            var response = await httpClient.PutAsync(uri).ConfigureAwait(false);
-
-            return response;
+            return await httpClient.PutAsync(uri).ConfigureAwait(false);
         }
     }
 }

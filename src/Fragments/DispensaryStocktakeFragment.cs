@@ -72,8 +72,7 @@ namespace Quanevel.Mobile.Android.Fragments
 
                 if (response.IsSuccessStatusCode)
                 {
-                    var model = JsonConvert.DeserializeObject<Drug>(data);
-                    return model;
+                    return JsonConvert.DeserializeObject<Drug>(data);
                 }
                 else
                 {

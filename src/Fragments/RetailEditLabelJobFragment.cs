@@ -267,8 +267,7 @@ namespace Quanevel.Mobile.Android.Fragments
 
                 if (response.IsSuccessStatusCode)
                 {
-                    var labelJobProduct = JsonConvert.DeserializeObject<LabelJobItem>(result);
-                    return labelJobProduct;
+                    return JsonConvert.DeserializeObject<LabelJobItem>(result);
                 }
                 else
                 {

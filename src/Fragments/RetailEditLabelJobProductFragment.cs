@@ -48,8 +48,7 @@ namespace Quanevel.Mobile.Android.Fragments
             bundle.PutString("labelJob", JsonConvert.SerializeObject(labelJob));
             bundle.PutString("searchValue", searchValue);
 
-            var fragment = new RetailEditLabelJobProductFragment { Arguments = bundle };
-            return fragment;
+            return new RetailEditLabelJobProductFragment { Arguments = bundle };
         }
 
         public override void OnCreate(Bundle savedInstanceState)

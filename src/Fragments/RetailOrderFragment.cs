@@ -47,7 +47,7 @@ namespace Quanevel.Mobile.Android.Fragments
 
             try
             {
-                var response = await httpClient.GetAsync(httpClient.ServerAddress + $"RetailOrders").ConfigureAwait(true);
+                var response = await httpClient.GetAsync(httpClient.ServerAddress + "RetailOrders").ConfigureAwait(true);
                 if (response.IsSuccessStatusCode)
                 {
                     var result = await response.Content.ReadAsStringAsync().ConfigureAwait(true);
@@ -237,8 +237,7 @@ namespace Quanevel.Mobile.Android.Fragments
 
                 if (response.IsSuccessStatusCode)
                 {
-                    var product = JsonConvert.DeserializeObject<RetailOrderItem>(result);
-                    return product;
+                    return JsonConvert.DeserializeObject<RetailOrderItem>(result);
                 }
                 else
                 {

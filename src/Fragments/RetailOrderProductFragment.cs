@@ -115,7 +115,7 @@ namespace Quanevel.Mobile.Android.Fragments
                         else if (response != null)
                         {
                             var error = JsonConvert.DeserializeObject<ErrorResponse>(await response.Content.ReadAsStringAsync());
-                            Toast.MakeText(Activity, response.StatusCode.ToString() + ": " + error?.ErrorMessage, ToastLength.Short).Show();
+                            Toast.MakeText(Activity, response.StatusCode + ": " + error?.ErrorMessage, ToastLength.Short).Show();
                         }
                     }
                     catch (Exception ex)
@@ -188,9 +188,7 @@ namespace Quanevel.Mobile.Android.Fragments
             // int.Parse gets a whole number.
             var uriString = $"RetailOrders?orderId={_retailOrder.Id}&staffId={mainActivity.Staff.Id}&productId={_product.Id}&quantity={int.Parse(_orderQuantityEdit.Text)}";
             var uri = httpClient.ServerAddress?.ToString() + uriString;
-            var response = await httpClient.PutAsync(uri).ConfigureAwait(false);
-
-            return response;
+            return await httpClient.PutAsync(uri).ConfigureAwait(false);
         }
 
         /// <summary>

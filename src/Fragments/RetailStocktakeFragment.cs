@@ -74,8 +74,7 @@ namespace Quanevel.Mobile.Android.Fragments
 
                 if (response.IsSuccessStatusCode)
                 {
-                    var product = JsonConvert.DeserializeObject<Product>(result);
-                    return product;
+                    return JsonConvert.DeserializeObject<Product>(result);
                 }
                 else
                 {

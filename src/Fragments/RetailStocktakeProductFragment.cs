@@ -125,7 +125,7 @@ namespace Quanevel.Mobile.Android.Fragments
                             else if (response != null)
                             {
                                 var error = JsonConvert.DeserializeObject<ErrorResponse>(await response.Content.ReadAsStringAsync());
-                                Toast.MakeText(Activity, response.StatusCode.ToString() + ": " + error?.ErrorMessage, ToastLength.Short).Show();
+                                Toast.MakeText(Activity, response.StatusCode + ": " + error?.ErrorMessage, ToastLength.Short).Show();
                             }
                         }
                         catch (Exception ex)
@@ -197,9 +197,7 @@ namespace Quanevel.Mobile.Android.Fragments
             // digits and a point, so it needs no URL encoding.
             var uriString = $"Product?productId={_product.Id}&staffId={mainActivity.Staff.Id}&stockPointId={_stockPoint.Id}&soh={_sohEdit.Text}";
             var uri = httpClient.ServerAddress?.ToString() + uriString;
-            var response = await httpClient.PutAsync(uri).ConfigureAwait(false);
-
-            return response;
+            return await httpClient.PutAsync(uri).ConfigureAwait(false);
         }
 
         /// <summary>

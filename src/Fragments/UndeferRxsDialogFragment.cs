@@ -10,7 +10,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
-using Quanevel.Mobile.Android.Activities;
 using Quanevel.Mobile.Android.Classes;
 
 namespace Quanevel.Mobile.Android.Fragments;
@@ -33,11 +32,10 @@ public class UndeferRxsDialogFragment : DialogFragment
         bundle.PutString("deferRxResponse", JsonConvert.SerializeObject(deferRxResponse));
         bundle.PutString("previousClaimItemStatuses", JsonConvert.SerializeObject(previousClaimItemStatuses));
 
-        UndeferRxsDialogFragment fragment = new UndeferRxsDialogFragment
+        return new UndeferRxsDialogFragment
         {
             Arguments = bundle
         };
-        return fragment;
     }
 
     public override void OnCreate(Bundle savedInstanceState)
@@ -53,16 +51,16 @@ public class UndeferRxsDialogFragment : DialogFragment
     {
         View view = inflater.Inflate(Resource.Layout.UndeferRxsDialog, container, false);
         _dialogText = view.FindViewById<TextView>(Resource.Id.dialogText);
-        string msg = "";
+        string msg;
         // Exactly one item gets its script number in the message. Any other count uses the generic
         // plural text.
         if (_deferRxResponse.ClaimItems.Length == 1)
         {
-            msg = $"{_deferRxResponse.ClaimItems[0].ScriptNumber} is already marked \'Defer\'. Do you wish to undefer this script?";
+            msg = $"{_deferRxResponse.ClaimItems[0].ScriptNumber} is already marked 'Defer'. Do you wish to undefer this script?";
         }
         else
         {
-            msg = $"All scripts associated with this barcode are already marked \'Defer\'. Do you wish to undefer these scripts?";
+            msg = "All scripts associated with this barcode are already marked 'Defer'. Do you wish to undefer these scripts?";
         }
         _dialogText.Text = msg;
         // Success is written to the target fragment's log. The target must be a
@@ -88,7 +86,7 @@ public class UndeferRxsDialogFragment : DialogFragment
                         // If the error body does not parse, the toast shows the status code with
                         // an empty message.
                         var errorResponse = JsonConvert.DeserializeObject<ErrorResponse>(await response.Content.ReadAsStringAsync());
-                        Toast.MakeText(Activity, response.StatusCode.ToString() + ": " + errorResponse?.ErrorMessage, ToastLength.Long).Show();
+                        Toast.MakeText(Activity, response.StatusCode + ": " + errorResponse?.ErrorMessage, ToastLength.Long).Show();
                     }
                 }
             }
@@ -130,8 +128,7 @@ public class UndeferRxsDialogFragment : DialogFragment
     /// </summary>
     private async Task<HttpResponseMessage> DoUpdate()
     {
-        // Needs MainActivity as the host; any other host makes this cast throw.
-        var httpClient = QuanevelHttpClient.Instance((MainActivity)Activity);
+        var httpClient = QuanevelHttpClient.Instance(Activity);
         StringBuilder sb = new StringBuilder();
         foreach (var claimItem in _deferRxResponse.ClaimItems)
         {
