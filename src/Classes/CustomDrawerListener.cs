@@ -31,7 +31,7 @@ namespace Quanevel.Mobile.Android.Classes
 
             if (imm != null && currentFocus != null)
             {
-                imm.HideSoftInputFromWindow(currentFocus.WindowToken, 0);
+                imm.HideSoftInputFromWindow(currentFocus.WindowToken, HideSoftInputFlags.None);
             }
         }
     }

@@ -81,7 +81,7 @@ namespace Quanevel.Mobile.Android.Fragments
             if (view != null)
             {
                 InputMethodManager imm = (InputMethodManager)Context.GetSystemService(Context.InputMethodService);
-                imm.HideSoftInputFromWindow(view.WindowToken, 0);
+                imm.HideSoftInputFromWindow(view.WindowToken, HideSoftInputFlags.None);
             }
         }
 
