@@ -30,11 +30,11 @@ namespace Quanevel.Mobile.Android.Classes
             Credited
         }
 
+        public string ScriptNumber;
         /// <summary>
         /// Status and PreviousStatus must be StatusType member names; Enum.Parse throws on null or
         /// any other text.
         /// </summary>
-        public string ScriptNumber;
         public string Status;
         public string PreviousStatus;
 

@@ -240,7 +240,7 @@ namespace Quanevel.Mobile.Android.Fragments
                     message = $"{product.Description} does not have a Shelf label type set";
                 }
             }
-            else if (!labelJob.Shelf)
+            else
             {
                 if (product.PriceLabelTypeId == 0)
                 {
